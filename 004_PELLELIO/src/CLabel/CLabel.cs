@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace PELLELIO.CLabel
 {
-	public class CLabel : IDisposable
+	public partial class CLabel : IDisposable
 	{
 		private Int64 m_wMBUSIdent;
 		private Int32 m_productID;

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace PELLELIO.wMBusHost
 {
-	public class CwMBusHost : IDisposable
+	public partial class CwMBusHost : IDisposable
 	{
 		//INTERNAL PROPERTIES
 		public uint m_dwPort;
