@@ -74,7 +74,7 @@ namespace PELLELIO
 				if (!EnergyCams.ContainsKey(port))
 				{
 					string[] parts = what.Split(':');
-					long id = parts.Length > 1 ? Convert.ToInt64(parts[1], 16) : 0x1A2B0000L + port;
+					long id = parts.Length > 1 ? Convert.ToInt64(parts[1], 16) : 0x5A00000000000000L + 0x10101L * port;
 					EnergyCams[port] = new EnergyCamDevice(port, parts[0] == "collector", id);
 				}
 			}
