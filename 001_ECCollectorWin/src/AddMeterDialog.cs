@@ -25,7 +25,7 @@ namespace ECCollectorWin
         int iType;
         string m_sAlias;
         string m_sIdent;
-        string m_sKey;
+        string m_sKey = Properties.Resources.DIALOG_KEY_DEFAULT;
 
         public AddMeterDialog()
         {
@@ -199,7 +199,7 @@ namespace ECCollectorWin
                 }
                 // A valid key is exactly 32 characters once any prefix is stripped. m_sKey still
                 // stores the raw text, including the prefix. On a wrong length, m_sKey keeps its
-                // earlier value.
+                // earlier value (DIALOG_KEY_DEFAULT until a valid key is typed).
                 if (sKey.Length != 32)
                 {
                     textBoxKey.Foreground = new SolidColorBrush(Colors.Red);

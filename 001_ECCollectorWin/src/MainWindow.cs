@@ -21,6 +21,8 @@ namespace ECCollectorWin
     using System.Runtime.InteropServices;
 		
     using PELLELIO;
+    using ECHost = PELLELIO.ECHost;
+    using wMBusHost = PELLELIO.wMBusHost;
 
     public partial class MainWindow : Window
     {
