@@ -145,7 +145,7 @@ namespace ECWin
                             // set CSP key time base
                             if (DeviceConfigOutput.OEMCompany == (int)OEMConfig.CompanySpezialCSP)
                             {
-                                _MyECHost.ActionGetSetCSPKeyTimeBase(ref DeviceConfigOutput.TimeBaseQSC, true);
+                                _MyECHost.ActionGetSetCSPKeyTimeBase(ref DeviceConfigOutput.TimeBaseTALDEZA, true);
                             }
                         }
 
@@ -688,11 +688,11 @@ namespace ECWin
                             _MyECHost.ActionGetSetArticleConfig(ref DeviceConfigInput.ArticleNumber, false);
                             VerifyArticlenumberwithHWCode(ref DeviceConfigInput.ArticleNumber);
                         }
-                        iActionResult = _MyECHost.ActionGetSetCSPKeyTimeBase(ref DeviceConfigInput.TimeBaseQSC, false);
+                        iActionResult = _MyECHost.ActionGetSetCSPKeyTimeBase(ref DeviceConfigInput.TimeBaseTALDEZA, false);
                         if (iActionResult < 0)
                         {
                             // A failed time-base read falls back to 0 and does not block changes.
-                            DeviceConfigInput.TimeBaseQSC = 0;
+                            DeviceConfigInput.TimeBaseTALDEZA = 0;
                         }
                     }
 

@@ -13,6 +13,7 @@ namespace ECWin
     using Microsoft.Win32;
 
     using PELLELIO.ECHost;
+    using ECCollectorWin;
 
     /// <summary>
     /// Interaction logic for MainWindow.xaml

@@ -15,7 +15,6 @@ using System.Reflection;
 using Microsoft.Win32;
 using System.Resources;
 using ECWin.Properties;
-using PELLELIO.PelleLioService;
 using PELLELIO.ECHost;
 using PELLELIO.CLabel;
 using System.Globalization;

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using PELLELIO.ECHost;
-using PELLELIO.SevenSegment;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.IO;

@@ -1,7 +1,6 @@
 namespace ECWin
 {
     using PELLELIO.ECHost;
-    using PELLELIO.SEVENSEGMENT;
     using Microsoft.Win32;
     using System;
     using System.Collections.Generic;

@@ -11,6 +11,7 @@ using System.Runtime.InteropServices;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Globalization;
+using ECCollectorWin;
 
 namespace ECWin
 {
@@ -202,83 +203,6 @@ namespace ECWin
         private int DelegateOutCounter = 0;
 
         ObservableCollection<DataPackage> MyCollection;
-
-        #region Controls
-
-        internal System.Windows.Controls.StackPanel stackPanelEC;
-        internal System.Windows.Controls.StackPanel stackPanel;
-        internal System.Windows.Controls.Image SmartHomeLogo;
-        internal System.Windows.Controls.Image TALDEZALogo;
-        internal System.Windows.Controls.Image OBLEROLogo;
-        internal System.Windows.Controls.StackPanel stackPanel0;
-        internal System.Windows.Controls.Button AutoConnect;
-        internal System.Windows.Controls.Button HelpButton;
-        internal System.Windows.Controls.StackPanel stackPanelUI;
-        internal System.Windows.Controls.Border stackPanelSevenSegmentBorder;
-        internal System.Windows.Controls.StackPanel stackPanelSevenSegment;
-        internal SevenSegment.SevenSegmentControl N8;
-        internal SevenSegment.SevenSegmentControl N7;
-        internal SevenSegment.SevenSegmentControl N6;
-        internal SevenSegment.SevenSegmentControl N5;
-        internal SevenSegment.SevenSegmentControl N4;
-        internal SevenSegment.SevenSegmentControl N3;
-        internal SevenSegment.SevenSegmentControl N2;
-        internal SevenSegment.SevenSegmentControl N1;
-        internal System.Windows.Controls.Border stackPanelBitmapDisplayBorder;
-        internal System.Windows.Controls.StackPanel stackPanelBitmapDisplay;
-        internal System.Windows.Controls.Image BitmapDisplay;
-        internal System.Windows.Controls.StackPanel stackPanelButtons;
-        internal System.Windows.Controls.StackPanel stackPanelButtonsProduction;
-        internal System.Windows.Controls.StackPanel stackPanelProduction;
-        internal System.Windows.Controls.StackPanel stackPanelProductionStatus;
-        internal System.Windows.Controls.TextBlock ProductionStatusInfo;
-        internal System.Windows.Controls.Button ProductionWMBUS;
-        internal System.Windows.Controls.Button ProductionMODBUS;
-        internal System.Windows.Controls.Button ProductionMBUS;
-        internal System.Windows.Controls.StackPanel stackPanel12;
-        internal System.Windows.Controls.StackPanel stackPanel13;
-        internal System.Windows.Controls.StackPanel stackPanel13a;
-        internal System.Windows.Controls.TextBlock StatusInfo;
-        internal System.Windows.Controls.StackPanel stackPanel13b;
-        internal System.Windows.Controls.Button Config;
-        internal System.Windows.Controls.Button Status;
-        internal System.Windows.Controls.StackPanel stackPanel13c;
-        internal System.Windows.Controls.Button Install;
-        internal System.Windows.Controls.Button Read;
-        internal System.Windows.Controls.StackPanel stackPanel13e;
-        internal System.Windows.Controls.Button UpdateFW;
-        internal System.Windows.Controls.ProgressBar UpdateFWProgress;
-        internal System.Windows.Controls.TextBlock UpdateFWProgressText;
-        internal System.Windows.Controls.Button Calibrate;
-        internal System.Windows.Controls.StackPanel stackPanel15;
-        internal System.Windows.Controls.StackPanel stackPanel16;
-        internal System.Windows.Controls.StackPanel stackPanel18;
-        internal System.Windows.Controls.Label CPUIDHEADER;
-        internal System.Windows.Controls.TextBox CPUID;
-        internal System.Windows.Controls.Button SNCALC;
-        internal System.Windows.Controls.Button Print;
-        internal System.Windows.Controls.StackPanel stackPanel18a;
-        internal System.Windows.Controls.Label SNHEADER;
-        internal System.Windows.Controls.TextBox SN;
-        internal System.Windows.Controls.Button SNCHECK;
-        internal System.Windows.Controls.StackPanel stackPanelLastRead;
-        internal System.Windows.Controls.Label LastRead;
-        internal System.Windows.Controls.Button SNUT;
-        internal System.Windows.Controls.StackPanel stackPanelLogging;
-        internal System.Windows.Controls.CheckBox Log2XML;
-        internal System.Windows.Controls.Button Browse;
-        internal System.Windows.Controls.TextBlock XMLFile;
-        internal System.Windows.Controls.CheckBox Log2BMP;
-        internal System.Windows.Controls.StackPanel stackPanel19;
-        internal System.Windows.Controls.Expander expander;
-        internal System.Windows.Controls.StackPanel stackPanelEvents;
-        internal System.Windows.Controls.ItemsControl DataItems;
-        internal System.Windows.Controls.StackPanel EventInfo;
-        internal System.Windows.Controls.Button RemoveAllButton;
-        internal System.Windows.Controls.Button DeleteButton;
-        internal System.Windows.Controls.Label numItemsLabel;
-
-        #endregion Controls
 
         #region Win32
 
