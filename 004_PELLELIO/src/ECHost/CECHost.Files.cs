@@ -109,12 +109,9 @@ namespace PELLELIO.ECHost
 		/// </summary>
 		public unsafe int Log2BMPFile(string dir, bool bColour)
 		{
-			byte[] yuv = new byte[IMAGEWIDTH * IMAGELINES * 2];
 			uint picture = 0;
-			int iRet;
-			fixed (byte* pYUV = yuv)
-				iRet = Module1.EnergyCamHost_GetImage(m_ctx, pYUV, yuv.Length, ref picture);
-			if (0 != iRet)
+			byte[] yuv = GetLastImage(ref picture);
+			if (yuv == null)
 				return -1;
 
 			byte[] rgb = new byte[IMAGEWIDTH * IMAGELINES * 4];
@@ -173,16 +170,21 @@ namespace PELLELIO.ECHost
 		/// </summary>
 		public unsafe int Log2YUVFile(string dir, bool bColour)
 		{
-			byte[] yuv = new byte[IMAGEWIDTH * IMAGELINES * 2];
 			uint picture = 0;
-			int iRet;
-			fixed (byte* pYUV = yuv)
-				iRet = Module1.EnergyCamHost_GetImage(m_ctx, pYUV, yuv.Length, ref picture);
-			if (0 != iRet)
+			byte[] yuv = GetLastImage(ref picture);
+			if (yuv == null)
 				return -1;
 			using (FileStream file = File.Create(LogFileName(dir, picture, ".yuv")))
 				file.Write(yuv, 0, bColour ? yuv.Length : IMAGEWIDTH * IMAGELINES);
 			return (int)picture;
+		}
+
+		/// <summary>The device's last 80 x 320 YUV image and its picture number; null when it does not answer.</summary>
+		private unsafe byte[] GetLastImage(ref uint picture)
+		{
+			byte[] yuv = new byte[IMAGEWIDTH * IMAGELINES * 2];
+			fixed (byte* pYUV = yuv)
+				return 0 == Module1.EnergyCamHost_GetImage(m_ctx, pYUV, yuv.Length, ref picture) ? yuv : null;
 		}
 
 		/// <summary>Names an image file in dir and keeps it for BrowseToLastBMP.</summary>
