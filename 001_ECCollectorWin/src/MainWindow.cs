@@ -2541,7 +2541,7 @@ namespace ECCollectorWin
                                          (3 < sSplit[1].Length))
                                     {
                                         sResult = sSplit[1].Substring(3, sSplit[1].Length - 3);
-                                        if (String.Compare(sResult, MyAddMeterDialog.New_sIdent) == 0)
+                                        if (String.Compare(sResult, sActMeterIdent) == 0)
                                         {
                                             MeterIndex = k;
                                         }

@@ -106,12 +106,15 @@ namespace ECWin
 
         /// <summary>
         /// A struct needs a parameter to have a constructor in C# 7.3; every caller passes true.
-        /// All numbers and flags start at 0/false; sIdent starts as the 8 hex digits the dialog
-        /// parses, so it opens even when the device read stopped early.
+        /// All numbers and flags start at 0/false except bEnableChanges (= bInit: a read fills the
+        /// struct and clears it on a failure; the production buttons write from such a read);
+        /// sIdent starts as the 8 hex digits the dialog parses, so it opens even when the device
+        /// read stopped early.
         /// </summary>
         public DeviceConfigStruct(bool bInit)
         {
             this = default(DeviceConfigStruct);
+            bEnableChanges = bInit;
             sIdent = "00000000";
             sKey = "";
             sThisVersion = THISVERSION;

@@ -2,6 +2,7 @@
 // It keeps identity, versions, every configuration block, the status of the current action, the last
 // reading, picture counters, the last 80 x 320 YUV image, logger samples and the firmware image it received.
 // An action (reading, installation, calibration) runs for ActionTime and completes at the next query after that.
+// Once installed it also takes a counted reading by itself every ReadingPeriod minutes (ECWin's listen mode waits for these).
 // The meter in front of the camera shows MeterDigits + MeterDecimals digits and moves on by Consumption
 // (thousandths) before each counted reading. Firmware images carry "SAIMG<type as 4 hex digits>:<major>.<minor>.<build>".
 using System;
@@ -191,8 +192,8 @@ namespace PELLELIO
 		}
 
 		/// <summary>
-		/// Reading: activate, start, hasData, samples, run. Writing: activate asks for activation with key (the
-		/// device's key is the CRC-16 over its 32-bit id as 8 bytes and its build as 4 bytes, least significant
+		/// Reading: activate, start, hasData, samples, run. Writing: activate asks for activation with key (LoggerKey:
+		/// the CRC-16 over its id as 8 bytes and LoggerBuild as 4 bytes, least significant
 		/// first), start runs or stops logging (off to on begins a new run), setStartupTime restarts the log
 		/// from now, clearing it; the other values are not written. 0, -1 feature off, -2 wrong parameters,
 		/// LOGGERISACTIVE when asked to activate an active logger.
@@ -503,7 +504,7 @@ namespace PELLELIO
 			if (!v.Success)
 				return -2;
 			int major = int.Parse(v.Groups[1].Value), minor = int.Parse(v.Groups[2].Value), build = int.Parse(v.Groups[3].Value);
-			if (dev.FirmwareImageType == 1)
+			if (dev.FirmwareImageType == 1 || dev.FirmwareImageType == 4)
 			{
 				dev.BLMajor = major;
 				dev.BLBuild = build;
@@ -521,7 +522,8 @@ namespace PELLELIO
 	public partial class EnergyCamDevice
 	{
 		public const int NoAction = 0, OCRAction = 1, InstallAction = 2, CalibAction = 3;
-		public const int LoggerRecord = 12, LoggerCapacity = 2000;
+		// logger keys are made for this build (GetDataLoggerBuild in ECSN and ECWin), whatever firmware runs
+		public const int LoggerRecord = 12, LoggerCapacity = 2000, LoggerBuild = 13693;
 		public static readonly TimeSpan ActionTime = TimeSpan.FromMilliseconds(150);
 		public const int BlockTime = 5;
 
@@ -552,7 +554,7 @@ namespace PELLELIO
 		// current action and its results
 		public int Status = 1, Action;
 		public bool Counted;
-		public DateTime ActionDue;
+		public DateTime ActionDue, LastAction;
 		public int InstallResult = 0xFFFE, OMSInstallResult = 0xFFFE, ReadingValid = 0xFFFE;
 		public long Reading;
 		public uint ReadingTime;
@@ -572,11 +574,12 @@ namespace PELLELIO
 		public List<byte> FirmwareImage;
 		public int FirmwareImageType;
 
+		/// <summary>The key the logger is activated with: the one ECSN makes, CalcLoggerCRC(id, LoggerBuild).</summary>
 		public ushort LoggerKey()
 		{
 			byte[] data = new byte[12];
-			BitConverter.GetBytes((long)(uint)SerialID).CopyTo(data, 0);
-			BitConverter.GetBytes(Build).CopyTo(data, 8);
+			BitConverter.GetBytes(SerialID).CopyTo(data, 0);
+			BitConverter.GetBytes(LoggerBuild).CopyTo(data, 8);
 			return Crc16(0, data);
 		}
 
@@ -594,13 +597,20 @@ namespace PELLELIO
 			return crc;
 		}
 
-		/// <summary>Completes the running action once its time is up.</summary>
+		/// <summary>Completes the running action once its time is up; an installed device reads by itself every ReadingPeriod minutes.</summary>
 		public void Advance()
 		{
+			if (Action == NoAction && InstallResult != 0xFFFE && ReadingPeriod > 0 && DateTime.UtcNow >= LastAction.AddMinutes(ReadingPeriod))
+			{
+				Action = OCRAction;
+				Counted = true;
+				ActionDue = DateTime.UtcNow;
+			}
 			if (Action == NoAction || DateTime.UtcNow < ActionDue)
 				return;
 			int action = Action;
 			Action = NoAction;
+			LastAction = DateTime.UtcNow;
 			TakePicture();
 			if (action == InstallAction)
 			{

@@ -101,7 +101,8 @@ namespace PELLELIO
 		{
 			if (stick == null || slot >= stick.Meters.Length)
 				return 0;
-			CollectorMeter m = new CollectorMeter { Manufacturer = manufacturer, Ident = ident, Version = version, Type = type };
+			// the stick hears what the meter sends from now on, not again the telegram it sent last
+			CollectorMeter m = new CollectorMeter { Manufacturer = manufacturer, Ident = ident, Version = version, Type = type, LastAccess = FieldMeter.Of(manufacturer, ident).Access };
 			for (int i = 0; i < 16; i++)
 				m.Key[i] = key[i];
 			stick.Meters[slot] = m;

@@ -184,6 +184,8 @@ namespace PELLELIO.Tests
 				Assert.True(stick.AddMeter(2, Man, 22000002, 1, 7, FieldMeter.FieldKey));
 				var reading = Assert.Single(CheckData(stick), r => r.index < 10);
 				Assert.Equal((2, "0.125", "0x18C4 22000002", (int)EC_METERREADINGS.METERVALUE_DECRYPTED_OK), (reading.index, reading.value, reading.id, reading.flags));
+				Assert.True(stick.AddMeter(2, Man, 22000002, 1, 7, FieldMeter.FieldKey)); // the program registers its meters again on each tree rebuild
+				Assert.DoesNotContain(CheckData(stick), r => r.index < 10); // the telegram already read does not come again
 				Assert.True(stick.RemoveMeter(2));
 				stick.Close();
 			}

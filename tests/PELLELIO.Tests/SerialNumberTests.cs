@@ -87,6 +87,12 @@ namespace PELLELIO.Tests
 				string own = "";
 				Assert.Equal(0, host.GetSerialNumber(ref own, 1, 0, 0));
 				Assert.Equal(Calc(host, Id, 0, host.GetHWCode()), own);
+				// ECWin's Check on another number leaves the connected device's ident (labels, dialog)
+				string other = Calc(host, "0x0000ABCD", 0, 0);
+				byte cable = 0;
+				int hw = 0;
+				host.SerialNumber2ID(ref other, ref cable, ref hw);
+				Assert.Equal(0x04202609u, host.GetwMBUSIdentNumber(true));
 				host.Close();
 				Assert.Equal(0, host.Open(Devices.Nothing, 115200, 0, 0, 1, 0));
 				Assert.Equal(-1, host.GetSerialNumber(ref own, 1, 0, 0));

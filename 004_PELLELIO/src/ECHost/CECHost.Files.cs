@@ -187,9 +187,15 @@ namespace PELLELIO.ECHost
 				return 0 == Module1.EnergyCamHost_GetImage(m_ctx, pYUV, yuv.Length, ref picture) ? yuv : null;
 		}
 
-		/// <summary>Names an image file in dir and keeps it for BrowseToLastBMP.</summary>
+		/// <summary>
+		/// Names an image file in dir, in the subfolder named after the last 4 characters of the
+		/// serial number once GetSerialNumber gave it (where ECWin looks for images), and keeps it
+		/// for BrowseToLastBMP.
+		/// </summary>
 		private string LogFileName(string dir, uint picture, string extension)
 		{
+			if (m_SN.Length >= 4)
+				dir = Directory.CreateDirectory(Path.Combine(dir, m_SN.Substring(m_SN.Length - 4))).FullName;
 			m_BMPDir = dir;
 			m_LastBMPFile = Path.Combine(dir, "EC" + m_SNID.ToString("X") + "_" + picture.ToString("D6") + extension);
 			return m_LastBMPFile;

@@ -179,12 +179,12 @@ namespace PELLELIO.ECHost
 		}
 
 		/// <summary>
-		/// wM-Bus ident of the id last decoded (SerialNumber2ID) or else read (GetSerialID): its last
-		/// eight decimal digits, as BCD when bBCD is set.
+		/// wM-Bus ident of the device's id (GetSerialID), or without a device of the id last decoded
+		/// (SerialNumber2ID): its last eight decimal digits, as BCD when bBCD is set.
 		/// </summary>
 		public uint GetwMBUSIdentNumber(bool bBCD)
 		{
-			ulong ident = (ulong)(m_SNIDoutofCalc != 0 ? m_SNIDoutofCalc : m_SNID) % 100000000UL;
+			ulong ident = (ulong)(m_SNID != 0 ? m_SNID : m_SNIDoutofCalc) % 100000000UL;
 			return bBCD ? Convert.ToUInt32(ident.ToString(), 16) : (uint)ident;
 		}
 
