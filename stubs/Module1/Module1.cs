@@ -2,7 +2,7 @@
 // Nothing here is the real host: it keeps plain state per serial port so the library's own code runs.
 // Which device answers on which port is read from the PELLELIO_DEVICES environment variable,
 // e.g. "3=meter,4=collector,5=stick:51,6=printer" (stick ids 51 IMST, 38/39/83 AMBER, 128 ADEUNIS);
-// a meter or collector may carry its id: "3=meter:0x1A2B3C4D". A port it does not name has nothing on it.
+// a meter or collector may carry its id: "3=meter:0x1C2D3E4F5A6B7C8D". A port it does not name has nothing on it.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
