@@ -193,7 +193,7 @@ namespace PELLELIO
 
 		/// <summary>
 		/// Reading: activate, start, hasData, samples, run. Writing: activate asks for activation with key (LoggerKey:
-		/// the CRC-16 over its id as 8 bytes and LoggerBuild as 4 bytes, least significant
+		/// the CRC-16 over its id's low 32 bits as 8 bytes and LoggerBuild as 4 bytes, least significant
 		/// first), start runs or stops logging (off to on begins a new run), setStartupTime restarts the log
 		/// from now, clearing it; the other values are not written. 0, -1 feature off, -2 wrong parameters,
 		/// LOGGERISACTIVE when asked to activate an active logger.
@@ -578,7 +578,7 @@ namespace PELLELIO
 		public ushort LoggerKey()
 		{
 			byte[] data = new byte[12];
-			BitConverter.GetBytes(SerialID).CopyTo(data, 0);
+			BitConverter.GetBytes(SerialID & 0xFFFFFFFFL).CopyTo(data, 0);
 			BitConverter.GetBytes(LoggerBuild).CopyTo(data, 8);
 			return Crc16(0, data);
 		}

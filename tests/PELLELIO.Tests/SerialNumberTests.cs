@@ -58,16 +58,25 @@ namespace PELLELIO.Tests
 			}
 		}
 
-		[Theory]
-		[InlineData("ABCDEFGHJKMNPQRSTVW0")]
-		[InlineData("ABCDEFGHJKMNPQRSTV!")]
-		public void CheckRejectsWrongLengthAndCharacters(string sn)
+		[Fact]
+		public void CheckRejectsWrongLengthAndCountsUnknownCharactersAsWrong()
 		{
 			using (CECHost host = new CECHost())
 			{
 				byte cable = 0;
 				int hw = 0;
+				string sn = "ABCDEFGHJKMNPQRSTVW0";
 				Assert.True(host.SerialNumber2ID(ref sn, ref cable, ref hw) >= 4);
+				// the letter O typed for a zero is a wrong character, corrected like any other
+				string zeros = Calc(host, "0x0000ABCD", 0, 0);
+				Assert.Equal('0', zeros[0]);
+				sn = "O" + zeros.Substring(1);
+				Assert.Equal(CTYPE.T_NOK_PARAM_ERROR, host.SerialNumber2ID(ref sn, ref cable, ref hw));
+				Assert.Equal("0x0000ABCD", sn);
+				sn = "O!" + zeros.Substring(2);
+				Assert.Equal(CTYPE.T_NOK_MBUS_PARITY_ME, host.SerialNumber2ID(ref sn, ref cable, ref hw));
+				sn = "O!" + (zeros[2] == 'Z' ? 'Y' : 'Z') + zeros.Substring(3);
+				Assert.Equal(4, host.SerialNumber2ID(ref sn, ref cable, ref hw));
 			}
 		}
 
@@ -81,6 +90,8 @@ namespace PELLELIO.Tests
 				Assert.True(host.IsAppTypeSensor());
 				uint feature = host.CalcLoggerCRC(host.GetSerialID(), 13693);
 				Assert.Equal(feature, host.CalcLoggerCRC(0x5A1B2C3D4E5F6071, 13693));
+				// ECWin keys on the id cut to 32 bits, ECSN on the whole id: one key for both
+				Assert.Equal(feature, host.CalcLoggerCRC((uint)host.GetSerialID(), 13693));
 				Assert.False(host.VerifyLoggerCRC(feature, 13693));
 				Assert.InRange(host.CalcLoggerCRCChecksum((int)feature), 0, 99);
 

@@ -12,6 +12,7 @@ namespace PELLELIO.ECHost
 			Close();
 			m_dwPort = dwPort;
 			m_SNID = 0;
+			m_SN = "";
 			m_HWInfoWord = 0;
 			m_ctx = Module1.EnergyCamHost_Open(dwPort, m_dwBaud, m_dwParity, m_dwStopbit, m_dwSlaveAddress, m_bModbusWakeup, usesSimulator);
 			return m_ctx != null ? (int)dwPort : 0;

@@ -189,16 +189,20 @@ namespace PELLELIO.ECHost
 
 		/// <summary>
 		/// Names an image file in dir, in the subfolder named after the last 4 characters of the
-		/// serial number once GetSerialNumber gave it (where ECWin looks for images), and keeps it
-		/// for BrowseToLastBMP.
+		/// serial number once GetSerialNumber gave it (where ECWin looks for images), and keeps a
+		/// BMP for BrowseToLastBMP.
 		/// </summary>
 		private string LogFileName(string dir, uint picture, string extension)
 		{
 			if (m_SN.Length >= 4)
 				dir = Directory.CreateDirectory(Path.Combine(dir, m_SN.Substring(m_SN.Length - 4))).FullName;
-			m_BMPDir = dir;
-			m_LastBMPFile = Path.Combine(dir, "EC" + m_SNID.ToString("X") + "_" + picture.ToString("D6") + extension);
-			return m_LastBMPFile;
+			string file = Path.Combine(dir, "EC" + m_SNID.ToString("X") + "_" + picture.ToString("D6") + extension);
+			if (extension == ".bmp")
+			{
+				m_BMPDir = dir;
+				m_LastBMPFile = file;
+			}
+			return file;
 		}
 
 		/// <summary>Opens the folder of path in the Explorer with the file selected; 0 OK, -1 it could not be started.</summary>

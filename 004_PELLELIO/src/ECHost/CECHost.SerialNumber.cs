@@ -99,15 +99,20 @@ namespace PELLELIO.ECHost
 		{
 			if (sn == null || sn.Length != SNLENGTH)
 				return SNUNDECODABLE;
-			int[] word = new int[SNLENGTH];
+			int[] word = new int[SNLENGTH], read = new int[SNLENGTH];
 			for (int i = 0; i < SNLENGTH; i++)
 			{
-				word[i] = SNALPHABET.IndexOf(char.ToUpperInvariant(sn[i]));
-				if (word[i] < 0)
-					return SNUNDECODABLE;
+				// a character outside the alphabet is a wrong character: 0 stands in for it
+				read[i] = SNALPHABET.IndexOf(char.ToUpperInvariant(sn[i]));
+				word[i] = Math.Max(read[i], 0);
 			}
-			int errors = SNCorrect(word);
-			if (errors < 0)
+			if (SNCorrect(word) < 0)
+				return SNUNDECODABLE;
+			int errors = 0;
+			for (int i = 0; i < SNLENGTH; i++)
+				if (word[i] != read[i])
+					errors++;
+			if (errors > 2)
 				return SNUNDECODABLE;
 			ulong id = 0;
 			for (int i = 2; i < SNDATA; i++)
@@ -189,14 +194,15 @@ namespace PELLELIO.ECHost
 		}
 
 		/// <summary>
-		/// Logger key of a device: CRC-16 over the 8 bytes of the serial id followed by the 4 bytes
-		/// of the build, both least significant byte first.
+		/// Logger key of a device: CRC-16 over the serial id's low 32 bits as 8 bytes followed by the
+		/// 4 bytes of the build, both least significant byte first. The upper 32 bits of the id count
+		/// as zero, so the id cut to 32 bits (ECWin) gives the same key as the whole id (ECSN).
 		/// </summary>
 		public unsafe ushort CalcLoggerCRC(long serialId, uint build)
 		{
 			byte* data = stackalloc byte[12];
 			for (int i = 0; i < 8; i++)
-				data[i] = (byte)(serialId >> (8 * i));
+				data[i] = (byte)((serialId & 0xFFFFFFFFL) >> (8 * i));
 			for (int i = 0; i < 4; i++)
 				data[8 + i] = (byte)(build >> (8 * i));
 			return CalcCrc16(data, 12);
