@@ -1,6 +1,7 @@
 // STAND-IN: the collector side of the native host: a simulated collector with meter slots 0-9, its own OMS
 // identity and key (OMSKey, declared in EnergyCamMeter.cs), a clock, and the readings it receives from the
-// meters registered in its slots (FieldMeter in RadioSticks.cs: the meters in the field).
+// meters registered in its slots (FieldMeter in RadioSticks.cs: the meters in the field). When it accepts
+// installations, it registers the meter readers that are installed over the radio (InstallAtCollector).
 using System;
 
 namespace PELLELIO
@@ -152,6 +153,28 @@ namespace PELLELIO
 			return 0;
 		}
 
+		/// <summary>
+		/// A meter reader's wM-Bus installation: a collector on another port that accepts installations takes the
+		/// meter (OMS manufacturer, ident, key) into its lowest free slot and becomes the meter's collector.
+		/// 1 installed, 0xFFFC timeout when no such collector has a free slot.
+		/// </summary>
+		internal static int InstallAtCollector(EnergyCamDevice meter)
+		{
+			lock (Lock)
+			{
+				foreach (EnergyCamDevice c in EnergyCams.Values)
+				{
+					int slot = Array.IndexOf(c.Meters, null);
+					if (!c.Collector || c.Port == meter.Port || !c.AcceptInstallation || slot < 0)
+						continue;
+					c.Meters[slot] = new CollectorMeter { Manufacturer = (ushort)meter.Manufacturer, Ident = meter.MeterIdent, Version = meter.OMSVersion, Type = meter.DeviceType, Key = (byte[])meter.OMSKey.Clone() };
+					meter.CollectorAddress = c.OMSAddress(c.OMSIdent, c.OMSType);
+					return 1;
+				}
+			}
+			return 0xFFFC;
+		}
+
 		/// <summary>Sets the device clock (seconds since 1970-01-01 UTC); 0 OK, -1 without a device.</summary>
 		public static int EnergyCamHost_SetTime(EnergyCamHost_ContextPrivate* ctx, uint utcSeconds)
 		{
@@ -205,6 +228,18 @@ namespace PELLELIO
 					bcd |= (uint)(n % 10) << shift;
 				return bcd;
 			}
+		}
+
+		/// <summary>The ident a meter reader sends with: the registered one when it uses it, else its own.</summary>
+		public uint MeterIdent
+		{
+			get { return UseIdReg ? IdReg : OMSIdent; }
+		}
+
+		/// <summary>A wM-Bus address as GetOMSDetails gives it: manufacturer, ident, version, device type in hex.</summary>
+		public string OMSAddress(uint ident, byte type)
+		{
+			return string.Format("{0:X4} {1:X8} {2:X2} {3:X2}", Manufacturer, ident, OMSVersion, type);
 		}
 
 		/// <summary>The device clock: seconds since 1970-01-01 UTC.</summary>

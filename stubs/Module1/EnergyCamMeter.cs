@@ -4,7 +4,8 @@
 // An action (reading, installation, calibration) runs for ActionTime and completes at the next query after that.
 // Once installed it also takes a counted reading by itself every ReadingPeriod minutes (ECWin's listen mode waits for these).
 // The meter in front of the camera shows MeterDigits + MeterDecimals digits and moves on by Consumption
-// (thousandths) before each counted reading. Firmware images carry "SAIMG<type as 4 hex digits>:<major>.<minor>.<build>".
+// (thousandths) before each counted reading; a reading shows MeterDecimals decimals. Firmware images carry
+// "SAIMG<type as 4 hex digits>:<major>.<minor>.<build>", optionally followed by the radio type ":T2", ":S2" or ":Q2".
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -175,7 +176,10 @@ namespace PELLELIO
 			return 0;
 		}
 
-		/// <summary>fwUpdatePort is only reported: whether the device is reached through its firmware-update port.</summary>
+		/// <summary>
+		/// fwUpdatePort is only reported: whether the device is reached through its firmware-update port.
+		/// Written settings take effect at the next open: the device answers only at them (AnswersAt).
+		/// </summary>
 		public static int EnergyCamHost_ActionGetSetInterfaceConfig(EnergyCamHost_ContextPrivate* ctx, ref bool autoPowerdown, ref uint baud, ref bool protIsModbus, ref uint slave, ref uint parity, ref uint stopbit, ref bool fwUpdatePort, int write)
 		{
 			EnergyCamDevice dev = Meter(ctx);
@@ -195,8 +199,8 @@ namespace PELLELIO
 		/// Reading: activate, start, hasData, samples, run. Writing: activate asks for activation with key (LoggerKey:
 		/// the CRC-16 over its id's low 32 bits as 8 bytes and LoggerBuild as 4 bytes, least significant
 		/// first), start runs or stops logging (off to on begins a new run), setStartupTime restarts the log
-		/// from now, clearing it; the other values are not written. 0, -1 feature off, -2 wrong parameters,
-		/// LOGGERISACTIVE when asked to activate an active logger.
+		/// from now, clearing it; the other values are not written. 0, -1 feature off, -2 start without
+		/// activation, LOGGERISACTIVE when asked to activate an active logger or with a wrong key.
 		/// </summary>
 		public static int EnergyCamHost_ActionGetSetOCRLogger(EnergyCamHost_ContextPrivate* ctx, ref bool activate, int key, ref bool start, int setStartupTime, ref bool hasData, ref uint samples, ref uint run, int write)
 		{
@@ -212,10 +216,8 @@ namespace PELLELIO
 				run = dev.LoggerRun;
 				return 0;
 			}
-			if (activate && dev.LoggerActive)
+			if (activate && (dev.LoggerActive || key != dev.LoggerKey()))
 				return (int)ModbusErrors.LOGGERISACTIVE;
-			if (activate && key != dev.LoggerKey())
-				return -2;
 			if (start && !activate && !dev.LoggerActive)
 				return -2;
 			dev.LoggerActive |= activate;
@@ -253,7 +255,7 @@ namespace PELLELIO
 				return -1;
 			string text;
 			if (index == 0)
-				text = string.Format("{0:X4} {1:X8} {2:X2} {3:X2}", dev.Manufacturer, dev.UseIdReg ? dev.IdReg : dev.OMSIdent, dev.OMSVersion, dev.DeviceType);
+				text = dev.OMSAddress(dev.MeterIdent, dev.DeviceType);
 			else if (index == 1)
 				text = dev.CollectorAddress;
 			else if (index == 2)
@@ -340,7 +342,7 @@ namespace PELLELIO
 			return 0;
 		}
 
-		/// <summary>0xFFFD ongoing, 0xFFFE not done (no installation with the radio on), 0xFFFC timeout (no collector answered).</summary>
+		/// <summary>0xFFFD ongoing, 0xFFFE not done (no installation with the radio on), 0xFFFC timeout (no collector answered), 1 a collector took the meter.</summary>
 		public static int EnergyCamHost_GetResultOMSInstallation(EnergyCamHost_ContextPrivate* ctx, ref int result)
 		{
 			EnergyCamDevice dev = Meter(ctx);
@@ -494,13 +496,16 @@ namespace PELLELIO
 			return 0;
 		}
 
-		/// <summary>The device takes the received image: a bootloader (1) or application (0x100) image sets the versions it carries.</summary>
+		/// <summary>
+		/// The device takes the received image: a bootloader (1) or application (0x100) image sets the versions it
+		/// carries; a radio type after the version (":T2", ":S2", ":Q2") becomes the firmware type.
+		/// </summary>
 		public static int EnergyCamHost_FWUpdateEnd(EnergyCamHost_ContextPrivate* ctx)
 		{
 			EnergyCamDevice dev = Meter(ctx);
 			if (dev == null)
 				return -1;
-			Match v = Regex.Match(Encoding.ASCII.GetString(dev.FirmwareImage.ToArray()), "SAIMG" + dev.FirmwareImageType.ToString("X4") + @":(\d+)\.(\d+)\.(\d+)");
+			Match v = Regex.Match(Encoding.ASCII.GetString(dev.FirmwareImage.ToArray()), "SAIMG" + dev.FirmwareImageType.ToString("X4") + @":(\d+)\.(\d+)\.(\d+)(:[TSQ]2)?");
 			if (!v.Success)
 				return -2;
 			int major = int.Parse(v.Groups[1].Value), minor = int.Parse(v.Groups[2].Value), build = int.Parse(v.Groups[3].Value);
@@ -515,6 +520,8 @@ namespace PELLELIO
 				dev.Minor = minor;
 				dev.Build = build;
 			}
+			if (v.Groups[4].Success)
+				dev.FirmwareType = (uint)"TSQ".IndexOf(v.Groups[4].Value[1]);
 			return 0;
 		}
 	}
@@ -543,7 +550,8 @@ namespace PELLELIO
 		public uint NumDigits, NumDigitsDecimal, PresetOCR, PresetFirstDigit, PresetHighDigitsFreeRun;
 		public uint ReducedWindowWidth, SpecialMeter, Article, OEM, CSPKeyTimeBase;
 		public bool AutoPowerdown = true, ProtIsModbus = true, FWUpdatePort;
-		public uint Baud = 19200, Slave = 1, Parity, Stopbit;
+		// a new device answers at the settings the programs connect with by default: 115200 Modbus, 8E1, slave 1
+		public uint Baud = 115200, Slave = 1, Parity, Stopbit;
 		public byte[] OMSKey = new byte[16];
 		public string CollectorAddress = "";
 
@@ -615,8 +623,7 @@ namespace PELLELIO
 			if (action == InstallAction)
 			{
 				InstallResult = (MeterDigits << 8) | MeterDecimals;
-				// no collector answers the installation telegrams in this simulation
-				OMSInstallResult = RfEnabled ? 0xFFFC : 0xFFFE;
+				OMSInstallResult = RfEnabled ? Module1.InstallAtCollector(this) : 0xFFFE;
 			}
 			if (InstallResult == 0xFFFE)
 			{
@@ -626,7 +633,9 @@ namespace PELLELIO
 			}
 			if (Counted)
 				MeterValue += Consumption;
-			Reading = MeterValue;
+			// a reading is what the meter shows: its value (thousandths) cut to MeterDecimals
+			long hidden = (long)Math.Pow(10, 3 - MeterDecimals);
+			Reading = MeterValue / hidden * hidden;
 			ReadingTime = Clock();
 			ReadingValid = 1;
 			Status = 3;

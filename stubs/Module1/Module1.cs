@@ -2,17 +2,22 @@
 // Nothing here is the real host: it keeps plain state per serial port so the library's own code runs.
 // Which device answers on which port is read from the PELLELIO_DEVICES environment variable,
 // e.g. "3=meter,4=collector,5=stick:51,6=printer" (stick ids 51 IMST, 38/39/83 AMBER, 128 ADEUNIS);
-// a meter or collector may carry its id: "3=meter:0x1C2D3E4F5A6B7C8D". A port it does not name has nothing on it.
+// a meter or collector may carry its id: "3=meter:0x1C2D3E4F5A6B7C8D". A port it does not name has nothing on it,
+// nor has a port whose device would be the licensed logger dongle. A meter reader or collector answers only at
+// the serial settings of its interface block.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
+using PELLELIO.ECHost;
 
 namespace PELLELIO
 {
 	public struct EnergyCamHost_ContextPrivate
 	{
 		public uint Port;
+		/// <summary>The device answers: the port was opened at the settings of its interface block.</summary>
+		public bool Answers;
 	}
 
 	public struct EnergyCamHost_FWUpdateStatusPrivate
@@ -52,7 +57,7 @@ namespace PELLELIO
 
 		static EnergyCamDevice Device(EnergyCamHost_ContextPrivate* ctx)
 		{
-			if (ctx == null)
+			if (ctx == null || !ctx->Answers)
 				return null;
 			lock (Lock)
 			{
@@ -61,7 +66,10 @@ namespace PELLELIO
 			}
 		}
 
-		/// <summary>Opens the port; null when no meter reader or collector answers there.</summary>
+		/// <summary>
+		/// Opens the port; null when no meter reader or collector is there. The device answers only when
+		/// the port is opened at the settings of its interface block (EnergyCamDevice.AnswersAt).
+		/// </summary>
 		public static EnergyCamHost_ContextPrivate* EnergyCamHost_Open(uint port, uint baud, uint parity, uint stopbit, uint slave, byte wakeup, int usesSimulator)
 		{
 			string what = DeviceOnPort(port);
@@ -69,17 +77,23 @@ namespace PELLELIO
 				what = "meter";
 			if (what == null || !(what.StartsWith("meter") || what.StartsWith("collector")))
 				return null;
+			EnergyCamDevice dev;
 			lock (Lock)
 			{
-				if (!EnergyCams.ContainsKey(port))
+				if (!EnergyCams.TryGetValue(port, out dev))
 				{
 					string[] parts = what.Split(':');
 					long id = parts.Length > 1 ? Convert.ToInt64(parts[1], 16) : 0x5A00000000000000L + 0x10101L * port;
-					EnergyCams[port] = new EnergyCamDevice(port, parts[0] == "collector", id);
+					// the licensed logger dongle is not simulated: a device whose feature passes the check is not there
+					using (CECHost host = new CECHost())
+						if (host.VerifyLoggerCRC(host.CalcLoggerCRC(id, EnergyCamDevice.LoggerBuild), EnergyCamDevice.LoggerBuild))
+							return null;
+					EnergyCams[port] = dev = new EnergyCamDevice(port, parts[0] == "collector", id);
 				}
 			}
 			EnergyCamHost_ContextPrivate* ctx = (EnergyCamHost_ContextPrivate*)malloc(sizeof(EnergyCamHost_ContextPrivate));
 			ctx->Port = port;
+			ctx->Answers = dev.AnswersAt(baud, parity, stopbit, slave);
 			return ctx;
 		}
 
@@ -174,6 +188,15 @@ namespace PELLELIO
 			Port = port;
 			Collector = collector;
 			SerialID = serialID;
+		}
+
+		/// <summary>
+		/// Whether the device answers on a port opened with these settings: those of its interface block,
+		/// the rate in the low 20 bits of the baud word and bit 0x100000 set for wired M-Bus, clear for Modbus.
+		/// </summary>
+		public bool AnswersAt(uint baud, uint parity, uint stopbit, uint slave)
+		{
+			return (baud & 0xFFFFF) == Baud && ((baud & 0x100000) == 0) == ProtIsModbus && parity == Parity && stopbit == Stopbit && slave == Slave;
 		}
 	}
 }

@@ -176,6 +176,52 @@ namespace PELLELIO.Tests
 		}
 
 		[Fact]
+		public void WMBusInstallationRegistersTheMeterReaderAtTheCollectorThatAcceptsIt()
+		{
+			using (CECHost collector = OpenCollector(Devices.Collector))
+			using (CECHost meter = new CECHost())
+			{
+				Assert.True(meter.Open(Devices.Meter, 115200, 0, 0, 1, 0) > 0);
+				byte type = 0, packet = 0;
+				bool useId = false, manual = false, encrypt = false, rf = false, oms = false;
+				uint idReg = 0, obis = 0, period = 0;
+				Assert.Equal(0, meter.ActionGetSetOMSConfig(ref type, ref useId, ref idReg, ref manual, ref encrypt, ref rf, ref oms, ref packet, ref obis, ref period, false));
+				rf = true;
+				Assert.Equal(0, meter.ActionGetSetOMSConfig(ref type, ref useId, ref idReg, ref manual, ref encrypt, ref rf, ref oms, ref packet, ref obis, ref period, true));
+				Assert.True(collector.CollectorActionRefreshMeterList());
+				int free = Enumerable.Range(0, 10).First(i => !collector.IsMeterPresent(i));
+				string address = "", collectorIdent = "", meterKey = "", slotKey = "";
+				foreach (bool accept in new[] { false, true })
+				{
+					bool written = accept;
+					Assert.Equal(0, collector.ActionGetSetOMSInstallation(ref written, true));
+					// ECWin's OnInstallwMBus, then its result and the collector address
+					Assert.Equal(0, meter.ActionOCRInstallation(false, false, false));
+					Assert.Equal(3, MeterTests.WaitDone(meter));
+					int result = 0;
+					Assert.Equal(0, meter.GetResultOMSInstallation(ref result));
+					Assert.Equal(0, meter.GetOMSDetails(1, ref address));
+					if (!accept)
+						Assert.Equal((0xFFFC, ""), (result, address));
+					else
+						Assert.InRange(result, 1, 0xFFFB);
+				}
+				int slot = SlotOf(collector, 4202609); // the meter reader's ident: the last 8 digits of its id
+				Assert.Equal(free, slot);
+				Assert.True(collector.CollectorActionGetCollectorInfo(1, ref collectorIdent));
+				Assert.Contains(" " + collectorIdent + " ", address);
+				Assert.Equal(0, meter.GetOMSDetails(2, ref meterKey));
+				Assert.True(collector.CollectorActionGetMeterInfo(slot, 4, ref slotKey));
+				Assert.Equal(meterKey, "0x" + slotKey);
+
+				bool off = false;
+				collector.ActionGetSetOMSInstallation(ref off, true);
+				collector.CollectorActionRemoveMeter(slot);
+				meter.ActionGetSetOMSConfig(ref type, ref useId, ref idReg, ref manual, ref encrypt, ref off, ref oms, ref packet, ref obis, ref period, true);
+			}
+		}
+
+		[Fact]
 		public void StickMeterAddedSendsItsReading()
 		{
 			using (CwMBusHost stick = new CwMBusHost())

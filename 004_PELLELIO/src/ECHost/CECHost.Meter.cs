@@ -89,8 +89,8 @@ namespace PELLELIO.ECHost
 		/// Reading gives activated, running, holds data, number of samples and run counter. Writing
 		/// activates with key when activate is set, starts or stops logging, and with setStartupTime
 		/// restarts the log from now (clearing it); hasData, samples and run are not written.
-		/// 0, -1 feature off, -2 wrong parameters (wrong key, start without activation),
-		/// ModbusErrors.LOGGERISACTIVE when the logger is active already.
+		/// 0, -1 feature off, -2 wrong parameters (start without activation),
+		/// ModbusErrors.LOGGERISACTIVE when the key is wrong or the logger is active already.
 		/// </summary>
 		public unsafe int ActionGetSetOCRLogger(ref bool activate, int key, ref bool start, bool setStartupTime, ref bool hasData, ref uint samples, ref uint run, bool write)
 		{
