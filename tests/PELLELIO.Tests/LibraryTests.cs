@@ -1,4 +1,5 @@
 using PELLELIO.ECHost;
+using PELLELIO.IxdeRo;
 using PELLELIO.wMBusHost;
 using Xunit;
 
@@ -44,6 +45,31 @@ namespace PELLELIO.Tests
 				Assert.Equal(hasMeterList, stick.RefreshMeterList());
 				Assert.Equal(0, stick.GetNumberSniffPackets());
 				stick.Close();
+			}
+		}
+
+		[Fact]
+		public unsafe void DisposingTwiceFreesAndClosesOnce()
+		{
+			CECHost host = new CECHost();
+			Assert.True(host.Open(Devices.Meter, 115200, 0, 0, 1, true, 0) > 0);
+			host.Dispose();
+			host.Dispose();
+			_UMGD name = new _UMGD("COM1");
+			Assert.True((sbyte*)name != null);
+			name.Dispose();
+			name.Dispose();
+
+			// a stick host closed before it is disposed leaves the stick that another host opened since
+			CwMBusHost first = new CwMBusHost();
+			Assert.True(first.Open(Devices.IMST, 57600, 51) > 0);
+			first.Close();
+			using (CwMBusHost second = new CwMBusHost())
+			{
+				Assert.True(second.Open(Devices.IMST, 57600, 51) > 0);
+				first.Dispose();
+				first.Dispose();
+				Assert.True(second.InitDevice());
 			}
 		}
 

@@ -26,7 +26,7 @@ namespace PELLELIO.ECHost
 				return false;
 			byte[] image = File.ReadAllBytes(file);
 			string marker = "SAIMG" + imageType.ToString("X4") + ":";
-			// zeros after the image: Mystrstr may compare past its length, and the number ends there
+			// zeros after the image: the number ends there
 			byte[] buffer = new byte[image.Length + marker.Length + 1];
 			image.CopyTo(buffer, 0);
 			using (_UMGD search = new _UMGD(marker))

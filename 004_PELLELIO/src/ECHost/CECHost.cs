@@ -65,10 +65,12 @@ namespace PELLELIO.ECHost
 			String foo = "";
 			m_XMLFilename = foo;
 			m_SN = foo;
+			m_BMPDir = foo;
+			m_LastBMPFile = foo;
 		}
 
 		/// <summary>
-		/// Unlike the port overload, this also zeroes the meter bitmasks and sets the BMP paths to
+		/// Unlike the port overload, this also zeroes the meter bitmasks; both set the BMP paths to
 		/// empty, so BrowseToLastBMP has a string to read.
 		/// </summary>
 		public unsafe CECHost()
@@ -104,8 +106,8 @@ namespace PELLELIO.ECHost
 		}
 
 		/// <summary>
-		/// Frees the collector buffers but leaves the member pointers set, so a second call frees
-		/// them again; it does not close m_ctx.
+		/// Closes m_ctx and frees the collector buffers, clearing the member pointers so a second
+		/// call frees nothing again.
 		/// </summary>
 		private unsafe void cleanup()
 		{
@@ -114,15 +116,19 @@ namespace PELLELIO.ECHost
 			m_dwSlaveAddress = 1;
 			m_bModbusWakeup = 1;
 			m_dwBuild = 0;
+			if (m_ctx != null)
+				Module1.EnergyCamHost_Close(m_ctx);
 			m_ctx = null;
 			m_fwupdateStatus = null;
 			SAIDENTIFIER = 0x18BC;
 			byte* tempptr = m_pCollectorBuffer;
 			if (tempptr != null)
 				Module1.free(tempptr);
+			m_pCollectorBuffer = null;
 			tempptr = m_pCollectorMeterdata;
 			if (tempptr != null)
 				Module1.free(tempptr);
+			m_pCollectorMeterdata = null;
 		}
 
 		//##ModelId=5E531DC100C9
@@ -356,7 +362,7 @@ namespace PELLELIO.ECHost
 
 		/// <summary>
 		/// Searches for the zero-terminated Search string at each of Length start positions in Src.
-		/// A match may run past Src+Length, and an empty Search matches at Src.
+		/// A match must end within Src+Length, and an empty Search matches at Src.
 		/// </summary>
 		private unsafe SByte* Mystrstr(SByte* Src, SByte* Search, Int32 Length)
 		{
@@ -373,7 +379,7 @@ namespace PELLELIO.ECHost
 
 			while (j < Length)
 			{
-				for (mf = 0; mf < MaxLen && pPointer[mf] == Search[mf]; mf++) ;
+				for (mf = 0; mf < MaxLen && j + mf < Length && pPointer[mf] == Search[mf]; mf++) ;
 				if (mf == MaxLen)
 					return pPointer;
 				pPointer++;

@@ -57,6 +57,7 @@ namespace PELLELIO.IxdeRo
 				// which a cast has allocated _ptr.
 				if (_string != null)
 					Marshal.FreeHGlobal(_ptr);
+				_ptr = IntPtr.Zero;
 			}
 		}
 

@@ -45,14 +45,18 @@ namespace PELLELIO.wMBusHost
 			ptr3 = m_hADEUNISCOM;
 			if (ptr3 != (void*)(-1))
 				Module1.ADEUNIS_CloseDevice(ptr3);
+			m_hIMST = null;
+			m_hAMBERCOM = (void*)(-1);
+			m_hADEUNISCOM = (void*)(-1);
 			byte* PTmp = m_pCollectorMeterdata;
 			if (PTmp != null)
 				Module1.free(PTmp);
+			m_pCollectorMeterdata = null;
 		}
 
 		/// <summary>
-		/// The handles are not reset after closing, so a later Dispose calls the close functions
-		/// again on the same handles.
+		/// The handles are reset after closing, so a later Close or Dispose does not close them
+		/// again.
 		/// </summary>
 		public unsafe int Close()
 		{
@@ -66,6 +70,9 @@ namespace PELLELIO.wMBusHost
 			ptr3 = m_hADEUNISCOM;
 			if (ptr3 != (void*)(-1))
 				Module1.ADEUNIS_CloseDevice(ptr3);
+			m_hIMST = null;
+			m_hAMBERCOM = (void*)(-1);
+			m_hADEUNISCOM = (void*)(-1);
 			return (int)m_dwPort;
 		}
 
@@ -152,7 +159,7 @@ namespace PELLELIO.wMBusHost
 
 			while (j < Length)
 			{
-				for (mf = 0; mf < MaxLen && pPointer[mf] == Search[mf]; mf++) ;
+				for (mf = 0; mf < MaxLen && j + mf < Length && pPointer[mf] == Search[mf]; mf++) ;
 				if (mf == MaxLen)
 					return pPointer;
 				pPointer++;
