@@ -107,7 +107,7 @@ namespace ECCollectorWin
                     textBoxManufactor.Foreground = new SolidColorBrush(Colors.Red);
                 }
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
                 textBoxManufactor.Foreground = new SolidColorBrush(Colors.Red);
             }
@@ -167,7 +167,7 @@ namespace ECCollectorWin
                     textBoxVersion.Foreground = new SolidColorBrush(Colors.Red);
                 }
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
                 textBoxVersion.Foreground = new SolidColorBrush(Colors.Red);
             }
@@ -287,7 +287,8 @@ namespace ECCollectorWin
             }
         }
         /// <summary>
-        /// Escape closes without setting DialogResult, Enter acts as OK, and F1 opens the manual.
+        /// Escape closes without setting DialogResult, Enter acts as OK only while OK is enabled,
+        /// and F1 opens the manual.
         /// </summary>
         private void OnDialogKeyDown(object sender, KeyEventArgs e)
         {
@@ -295,7 +296,7 @@ namespace ECCollectorWin
             {
                 this.Close();
             }
-            if (e.Key == Key.Return) // OK clicked
+            if (e.Key == Key.Return && OKButton.IsEnabled) // OK clicked
             {
                 OnOKButtonClick(null, null);
             }

@@ -515,7 +515,7 @@ namespace ECCollectorWin
             // in OnCheckData skip every write.
             XMLLogFolder = Result.TrimEnd(' ', '\0');
 
-            Result = "                         ";
+            Result = new string(' ', 255);
             string LogResult;
             GetPrivateProfileString(AppName, "Log2XML", "", Result, 255, IniName);
             LogResult = Result.TrimEnd(' ', '\0');
@@ -568,22 +568,22 @@ namespace ECCollectorWin
                 Result = new string(' ', 255);
                 GetPrivateProfileString(AppName, "Top", "0", Result, 255, IniName);
                 Result = Result.TrimEnd(' ', '\0');
-                double top = int.Parse(Result);
+                double top = double.Parse(Result);
 
                 Result = new string(' ', 255);
                 GetPrivateProfileString(AppName, "Left", "0", Result, 255, IniName);
                 Result = Result.TrimEnd(' ', '\0');
-                double left = int.Parse(Result);
+                double left = double.Parse(Result);
 
                 Result = new string(' ', 255);
                 GetPrivateProfileString(AppName, "Width", "0", Result, 255, IniName);
                 Result = Result.TrimEnd(' ', '\0');
-                double width = int.Parse(Result);
+                double width = double.Parse(Result);
 
                 Result = new string(' ', 255);
                 GetPrivateProfileString(AppName, "Height", "0", Result, 255, IniName);
                 Result = Result.TrimEnd(' ', '\0');
-                double height = int.Parse(Result);
+                double height = double.Parse(Result);
 
                 // Placement is restored only when a stored position exists. Stored sizes of 0 fall
                 // back to the XAML defaults of 850 x 700.
@@ -693,11 +693,11 @@ namespace ECCollectorWin
                     WorkerThread.IsBackground = true;
                     WorkerThread.Start();
 
-                    // Spins until the worker thread is alive. The second stage is started later by
-                    // the timer tick, not from here.
+                    // Spins until the worker thread is alive or has already ended. The second stage
+                    // is started later by the timer tick, not from here.
                     do 
                     {
-                    } while (!WorkerThread.IsAlive);
+                    } while (!WorkerThread.IsAlive && !WorkerThread.Join(0));
 
                     // InitDialog hides UpdateFW, so making it visible has to come after this call.
                     InitDialog();
@@ -713,6 +713,7 @@ namespace ECCollectorWin
                     // A missing image is only logged; the connection and the tree stay as they
                     // are.
                     NewDataPackage((bT2 ? ECCollectorWin.Properties.Resources.ACTION_UPDATEFIRMWARET2 : ECCollectorWin.Properties.Resources.ACTION_UPDATEFIRMWARES2), ECCollectorWin.Properties.Resources.ACTION_BINNOTFOUND, "");
+                    Mouse.OverrideCursor = null;
                 }
             }
         }
@@ -2360,6 +2361,10 @@ namespace ECCollectorWin
                                 case (int)METERDETAILS.OMSKEY:
                                     newValue = ECCollectorWin.Properties.Resources.TREE_KEYSHORT + ": 0x";
                                     Result = TResult.TrimEnd(' ', '\0');
+                                    if (Result.Length < 2)
+                                    {
+                                        Result = ECCollectorWin.Properties.Resources.DIALOG_KEY_DEFAULT;
+                                    }
                                     KeyShort = Result;
                                     // KeyShort loses its "0x" prefix so KeyString2ByteArray gets
                                     // plain hex pairs.
@@ -3204,11 +3209,12 @@ namespace ECCollectorWin
             string AssemblyLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\" + Path.GetFileName(Assembly.GetExecutingAssembly().GetName().CodeBase);
             // The default value of this App Paths entry names the viewer executable. When it is
             // absent, the file is opened with its associated program.
-            RegistryKey myRK = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("Microsoft").OpenSubKey("Windows").OpenSubKey("CurrentVersion").OpenSubKey("App Paths").OpenSubKey("AcroRd32.exe");
+            RegistryKey myRK = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\AcroRd32.exe");
             string regString = null;
             if (!(myRK == null))
             {
                 regString = myRK.GetValue("").ToString();
+                myRK.Close();
             }
             string sFilePath = AssemblyLocation.Replace("file:\\", "");
             sFilePath = sFilePath.Replace("Program\\ECCollectorWin.exe", "Docu\\") + ECCollectorWin.Properties.Resources.HELPFILE;

@@ -1084,7 +1084,7 @@ namespace ECWin
                 }
 
                 // F11 autopowerdown enabled.
-                if (m_bProtisModbus)
+                if (bProtisModbus)
                 {
                     AutoPowerdown.IsEnabled = true;
 
@@ -1160,7 +1160,7 @@ namespace ECWin
                 Stopbits.IsEnabled = false;
                 Parity.SelectedIndex = 0;
                 Stopbits.SelectedIndex = 0;
-                if (!m_bProtisModbus)
+                if (!bProtisModbus)
                 {
                     AutoPowerdown.IsEnabled = m_bFullFeaturedMBUS;
                 }
@@ -2515,7 +2515,7 @@ namespace ECWin
             // Open help file for this tab page, from Help key.
             string ExePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\" + Path.GetFileName(Assembly.GetExecutingAssembly().GetName().CodeBase);
             string strHelpFile;
-            using (RegistryKey ffMode = Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("Microsoft").OpenSubKey("Windows").OpenSubKey("CurrentVersion").OpenSubKey("App Paths").OpenSubKey("AcroRd32.exe"))
+            using (RegistryKey ffMode = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\AcroRd32.exe"))
             {
                 string pdfPath = null;
                 if (ffMode != null)
@@ -2587,7 +2587,7 @@ namespace ECWin
                 Close();
             }
 
-            if (e.Key == Key.Return)
+            if (e.Key == Key.Return && OKButton.IsEnabled)
             {
                 OnOKButtonClick(null, null);
             }

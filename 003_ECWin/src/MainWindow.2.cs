@@ -189,7 +189,7 @@ namespace ECWin
                         // Activation is only attempted when the device was not active at read time
                         // and the dialog sets bit 0. In every other case bActivate is forced to
                         // false, so the logger write below does not activate again. bActivate true
-                        // after this block therefore means a fresh activation.
+                        // after this block therefore means a fresh activation was asked for.
                         if (!DeviceConfigInput.bActivate && ((DeviceConfigOutput.DataLogger & (int)1) == (int)1))
                         {
                             DeviceConfigOutput.bActivate = (DeviceConfigOutput.DataLogger & (int)1) == (int)1;
@@ -208,7 +208,6 @@ namespace ECWin
 
                                 if ((_MyECHost.CalcLoggerCRCChecksum(iLoggerKey)) != (int)DeviceConfigOutput.DataLoggerKeyCheckSum)
                                 {
-                                    DeviceConfigOutput.bActivate = false;
                                     bStartLogger = false;
                                     bDataLoggerOffline = true;
                                 }
@@ -805,6 +804,7 @@ namespace ECWin
                             // finish.
                             if (!WaitforActionDone())
                             {
+                                Mouse.OverrideCursor = null;
                                 return;
                             }
 

@@ -249,9 +249,9 @@ namespace ECWin
                 // The return value is ignored. If the file cannot be read, BLFile_Major and
                 // BLFile_Build stay 0 and no bootloader update is flagged.
                 _MyECHost.GetBLSoftwareVersion(FilePath, 1, ref BLFile_Major, ref BLFile_Build);
-                // Both the major number and the build must be strictly greater. For example,
-                // sensor 2/10 and file 3/10 does not flag an update.
-                if ((BLFile_Major > iBootloader_Major) && (BLFile_Build > iBootloader_Build))
+                // The file must hold a newer version: a greater major number, or the same major
+                // number and a greater build. For example, sensor 2/10 and file 3/10 flags an update.
+                if ((BLFile_Major > iBootloader_Major) || ((BLFile_Major == iBootloader_Major) && (BLFile_Build > iBootloader_Build)))
                 {
                     // Upgrade of bootloader is needed
                     bUpdateNeeded = true;

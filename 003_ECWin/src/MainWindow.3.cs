@@ -227,11 +227,11 @@ namespace ECWin
                 iDeviceTask = DeviceSearch;
                 iDeviceStatus = 0x6010;
 
-                // Spins on the UI thread until the search thread is running, so later IsAlive
-                // checks, such as the one that stops a second search, already see it.
+                // Spins on the UI thread until the search thread is running or has already ended,
+                // so later IsAlive checks, such as the one that stops a second search, already see it.
                 do
                 {
-                } while (!SearchThread.IsAlive);
+                } while (!SearchThread.IsAlive && !SearchThread.Join(0));
             }
             else
             {
@@ -278,7 +278,7 @@ namespace ECWin
 
             // The App Paths default value holds the full path of the registered reader. Without
             // that entry, the file is opened through its shell association instead.
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("Microsoft").OpenSubKey("Windows").OpenSubKey("CurrentVersion").OpenSubKey("App Paths").OpenSubKey("AcroRd32.exe");
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\AcroRd32.exe");
             string result = null;
 
             // If the RegistryKey exists I get its value
@@ -286,6 +286,7 @@ namespace ECWin
             if (rk != null)
             {
                 result = rk.GetValue("").ToString();
+                rk.Close();
             }
 
             string sHlpFile = sDLLFile.Replace(@"file:\", "");
@@ -429,7 +430,7 @@ namespace ECWin
                                     // the catch below ignores it.
                                     sFilePath = System.IO.Path.GetDirectoryName(XMLLogFile) + @"\" + m_MySN.Substring(m_MySN.Length - 4, 4) + @"\";
                                     fi = GetNewestFile(new DirectoryInfo(sFilePath), "*.bmp");
-                                    sImageSource = sFilePath + fi;
+                                    sImageSource = fi.FullName;
                                     Update7SegmentImageSource(sImageSource);     // displaying single image friom File Exploerer
                                 }
                             }
@@ -556,8 +557,8 @@ namespace ECWin
                                     string sLine;
 
                                     FileStream fs = new FileStream(@"C:\Develop\PelleLio\EnergyCam\docu\spec\JALBETIX\Seriennummern und Key´s von 101 bis 1100 für PelleLio.csv", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                                    StreamReader sr = new StreamReader(fs, Encoding.UTF8, true, 128);
-
+                                    using (StreamReader sr = new StreamReader(fs, Encoding.UTF8, true, 128))
+                                    {
                                     for (int iLine = 0; iLine < skip; iLine++)
                                     {
                                         sLine = sr.ReadLine();
@@ -576,13 +577,14 @@ namespace ECWin
                                         // passed as a prefix, and the next 8 are parsed as hex,
                                         // e.g. "XXXX0001A2B3" gives 0x0001A2B3 = 107187. A short
                                         // field or fewer than three fields throws, and the outer
-                                        // catch ends the batch.
+                                        // catch ends the batch; the file is closed on the way out.
                                         _MyLabel = new CLabel("Mach4", sComPort, iBaudRate, 0, sFields[0], sFields[2], sFields[0].Substring(0, 4), (long)uint.Parse(sFields[0].Substring(4, 8), NumberStyles.AllowHexSpecifier));
                                         iError = _MyLabel.CreateCELabelFileEC14JALBETIX(MyAppPath, System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Replace(@"file:\", ""));
                                         _MyLabel.PrintLabelFiles(MyAppPath, iError, false);
                                     }
                                     sr.Close();
                                     return;
+                                    }
                                 }
                                 if (m_OEMCompany == 512)
                                 { 
@@ -592,8 +594,8 @@ namespace ECWin
                                     string sLine;
 
                                     FileStream fs = new FileStream(@"C:\Develop\PelleLio\EnergyCam\docu\spec\TALDEZA\Q12017\2017-01-10-energycam_device.txt", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                                    StreamReader sr = new StreamReader(fs, Encoding.UTF8, true, 128);
-
+                                    using (StreamReader sr = new StreamReader(fs, Encoding.UTF8, true, 128))
+                                    {
                                     // Unlike the block above, this discards skip - 1 lines. With
                                     // skip = stopLine = 226, exactly one label is printed, from
                                     // the 226th line of the file.
@@ -622,6 +624,7 @@ namespace ECWin
                                     }
                                     sr.Close();
                                     return;
+                                    }
                                 }
 
                                 if (m_OEMCompany == 0)

@@ -606,7 +606,7 @@ namespace ECWin
                     WorkerThread = new System.Threading.Thread(MyFWUpdateThread);
                     WorkerThread.IsBackground = true;
                     WorkerThread.Start();
-                    while (!WorkerThread.IsAlive) ;
+                    while (!WorkerThread.IsAlive && !WorkerThread.Join(0)) ;
 
                     UpdateDeviceStatus(4);
                     NewEventPackage(myLabel, ECWin.Properties.Resources.ACTION_WAITING, "");
@@ -889,6 +889,14 @@ namespace ECWin
                 MyTrySN = MyCPUID.TrimStart(new Char[] { 'I', 'D', ' ', '=', ':'});
                 MyCPUID = MyTrySN.TrimEnd(new Char[] { '-', ' '});
 
+                // Text too short for the marker and the hardware code, such as "no valid SN", is
+                // rejected.
+                if (MyCPUID.Length <= 24)
+                {
+                    CPUID.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Red);
+                    return;
+                }
+
                 // The cable marker is expected at offset DeviceTaskWaitingNext. If neither "- C"
                 // nor "- R" is found, bChecksumOK stays 0 and the input is rejected below.
                 if (MyCPUID.Substring(DeviceTaskWaitingNext, 3) == "- C")
@@ -900,8 +908,10 @@ namespace ECWin
                 {
                     bChecksumOK++;
                 }
-                // The hardware code is everything from offset 24 to the end.
-                iHW = int.Parse(MyCPUID.Substring(24, MyCPUID.Length - 24));
+                // The hardware code is everything from offset 24 to the end; without a number
+                // there the input is rejected below.
+                if (!int.TryParse(MyCPUID.Substring(24, MyCPUID.Length - 24), out iHW))
+                    bChecksumOK = 0;
 
 
                 MyTrySN = MyCPUID.Substring(0, DeviceTaskNotDone);
@@ -975,7 +985,7 @@ namespace ECWin
                                     MyID += (long)(RandomNumber.Next(0, 3)) << i * 8;    // cbl/rad + wbus idx + generation + control cam
                                     break;
                                 default:
-                                    MyID &= ~(255 << i * 8);	// zero this bits
+                                    MyID &= ~(255L << i * 8);	// zero this bits
                                     MyID += (long)(RandomNumber.Next(0, 256)) << i * 8;
                                     break;
                             }

@@ -93,7 +93,8 @@ namespace ECWin
                     // address only; other entries go through all of SlaveAddresses.
                     for (int ledSlaveCounter = 0; ledSlaveCounter < ((BaudRates[Math.Min(LCBaudRate, BaudRates.Length - 1)] & SLAVEONEMODE) == SLAVEONEMODE ? 1 : SlaveAddresses.Length); ledSlaveCounter++)
                     {
-                      if (_MyECHost != null)
+                      // a device found in the previous pass keeps its open connection
+                      if (_MyECHost != null && m_ComPort == 0)
                       {
                         _MyECHost.Close();
                         _MyECHost = null;
@@ -214,7 +215,7 @@ namespace ECWin
           // Any nonzero m_SearchMode tries the single user-chosen setting on the saved port, then
           // on each listed port.
           default: // 1 .. n is direct mode !
-            for (int ComXCounter = 0; ComXCounter < sSerialPorts.Length + 1; ComXCounter++)
+            for (int ComXCounter = (m_ComPortfromINI > 0 ? 0 : 1); ComXCounter < sSerialPorts.Length + 1; ComXCounter++)
             {
               if (m_ComPort == 0)
               {

@@ -992,11 +992,13 @@ namespace ECWin
             try
             {
                 XmlSerializer ser = new XmlSerializer(DeviceConfigOutput.GetType());
-                FileStream file = new FileStream(DirName + @"\" + FileName, FileMode.Open);
+                using (FileStream file = new FileStream(DirName + @"\" + FileName, FileMode.Open))
+                {
                 // The caller's struct is replaced by the file content before the version check, so
                 // it holds the file data even when false is returned for a version mismatch.
                 DeviceConfigOutput = (DeviceConfigStruct) ser.Deserialize(file);
                 file.Close();
+                }
                 DeviceConfigStruct helpData = new DeviceConfigStruct(true);
                 // The file's version string must match the current one exactly, including case.
                 // Otherwise nothing is written to the device.

@@ -174,8 +174,9 @@ namespace ECWin
             }
             else
             {
-                // For other scalings the fractional value is printed as is, with no zero padding.
-                sOCRInt += string.Format("{0:0}", iFractionalPart);
+                // For other scalings the fractional value is padded with zeros to the scaling's
+                // number of digits.
+                sOCRInt += iFractionalPart.ToString("D" + iFractionalPartScaling);
             }
             if (bEvent)
             {
@@ -310,13 +311,12 @@ namespace ECWin
         }
 
         /// <summary>
-        /// Turns on the seven-segment area with all eight digits hidden. Only N1–N5 have dots to
-        /// clear.
+        /// Turns on the seven-segment area with all eight digits and their dots hidden.
         /// </summary>
         private void Reset7SegmentDisplay()
         {
             ShowSevenSegment(true);
-            N1.DotVisibility = N2.DotVisibility = N3.DotVisibility = N4.DotVisibility = N5.DotVisibility = Visibility.Hidden;
+            N1.DotVisibility = N2.DotVisibility = N3.DotVisibility = N4.DotVisibility = N5.DotVisibility = N6.DotVisibility = N7.DotVisibility = N8.DotVisibility = Visibility.Hidden;
             N1.Visibility = N2.Visibility = N3.Visibility = N4.Visibility = N5.Visibility = N6.Visibility = N7.Visibility = N8.Visibility = Visibility.Hidden;
         }
 
@@ -325,7 +325,7 @@ namespace ECWin
         /// </summary>
         private void Show7SegmentDisplayNotInstalled()
         {
-            N1.DotVisibility = N2.DotVisibility = N3.DotVisibility = N4.DotVisibility = N5.DotVisibility = Visibility.Hidden;
+            N1.DotVisibility = N2.DotVisibility = N3.DotVisibility = N4.DotVisibility = N5.DotVisibility = N6.DotVisibility = N7.DotVisibility = N8.DotVisibility = Visibility.Hidden;
             N1.Visibility = N2.Visibility = N3.Visibility = N4.Visibility = N5.Visibility = N6.Visibility = Visibility.Visible;
             N1.SetUnknown();
             N2.SetUnknown();
@@ -400,8 +400,8 @@ namespace ECWin
         // Update seven segment displays and logging info
         private void Update7SegmentDisplay(bool bLog = false)
         {
-            // Only N1–N5 dots are cleared here.
-            N1.DotVisibility = N2.DotVisibility = N3.DotVisibility = N4.DotVisibility = N5.DotVisibility = Visibility.Hidden;
+            // All eight dots are cleared here.
+            N1.DotVisibility = N2.DotVisibility = N3.DotVisibility = N4.DotVisibility = N5.DotVisibility = N6.DotVisibility = N7.DotVisibility = N8.DotVisibility = Visibility.Hidden;
             // Digits are refreshed only in these device states. A failed OCR read leaves the
             // display as it was.
             if ((iDeviceStatus == 0x2011) || (iDeviceStatus == 0x1011)

@@ -174,9 +174,9 @@ namespace ECWin
         private int m_iDeviceConfigTabIndex = 0;
         private string m_MySN = "";
         private bool m_AskBMPQuestion = true;
-        private bool m_bOEMConfig = true;
-        private bool m_bOEMPartnerConfig = true;
-        private bool m_bOEMMode = true;
+        private bool m_bOEMConfig = false;
+        private bool m_bOEMPartnerConfig = false;
+        private bool m_bOEMMode = false;
         private bool m_FWUpdatePort;
         private string XMLLogFile = "", CSVLogFile = "";
         private HWTYPE m_HwType = HWTYPE.STROMAUGE;
@@ -394,7 +394,7 @@ namespace ECWin
             // Only the masked rate is stored. The M-Bus flag goes into a separate Protocol key as
             // 1 or 0.
             WritePrivateProfileString(strINISection, "Baudrate", "" + (BaudRate & BAUDRATEMASK), IniName);
-            WritePrivateProfileString(strINISection, "Protocol", "" + ((m_BaudRate & WIREDMBUSMODE) == WIREDMBUSMODE ? 1 : 0), IniName);
+            WritePrivateProfileString(strINISection, "Protocol", "" + ((BaudRate & WIREDMBUSMODE) == WIREDMBUSMODE ? 1 : 0), IniName);
             WritePrivateProfileString(strINISection, "SlaveAddress", "" + SlaveAddress, IniName);
             WritePrivateProfileString(strINISection, "Parity", "" + Parity, IniName);
             WritePrivateProfileString(strINISection, "Stopbit", "" + Stopbit, IniName);
@@ -641,16 +641,18 @@ namespace ECWin
 
                 strReturn = new string(' ', 255);
 
+                // Top and Left are written as doubles in the current culture, so they are read
+                // back the same way.
                 GetPrivateProfileString(ECCAM_INISECTION, "Top", "0", strReturn, 255, IniName);
                 str = strReturn.TrimEnd(' ', '\0');
 
-                iTop = int.Parse(str);
+                iTop = (int)double.Parse(str);
 
                 strReturn = new string(' ', 255);
 
                 GetPrivateProfileString(ECCAM_INISECTION, "Left", "0", strReturn, 255, IniName);
                 str = strReturn.TrimEnd(' ', '\0');
-                iLeft = int.Parse(str);
+                iLeft = (int)double.Parse(str);
 
                 strReturn = new string(' ', 255);
 

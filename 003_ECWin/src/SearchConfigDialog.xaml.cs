@@ -239,8 +239,9 @@ namespace ECWin
                 // This guards against calls made before OKButton exists.
                 if (OKButton != null)
                 {
-                    // Empty or non-numeric text throws FormatException and lands in the red,
-                    // disabled state. An out-of-range value is still stored, but OK is disabled.
+                    // Empty, non-numeric or negative text throws FormatException or OverflowException
+                    // and lands in the red, disabled state. An out-of-range value is still stored,
+                    // but OK is disabled.
                     newSlaveAddress = Convert.ToUInt32(text);
                     if ((newSlaveAddress >= m_MinSlaveAddress) && (newSlaveAddress <= m_MaxSlaveAddress))
                     {
@@ -256,7 +257,7 @@ namespace ECWin
                     }
                 }
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
                 SlaveAddressIdent.Foreground = new SolidColorBrush(Colors.Red);
                 if (OKButton != null)
@@ -366,11 +367,12 @@ namespace ECWin
             string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\" + System.IO.Path.GetFileName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
 
             // The default value of the App Paths key holds the Adobe Reader executable path.
-            RegistryKey subkey1234 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("Microsoft").OpenSubKey("Windows").OpenSubKey("CurrentVersion").OpenSubKey("App Paths").OpenSubKey("AcroRd32.exe");
+            RegistryKey subkey1234 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\AcroRd32.exe");
             String test1234 = null;
             if (subkey1234 != null)
             {
                 test1234 = subkey1234.GetValue("").ToString();
+                subkey1234.Close();
             }
 
             string fullPath = path.Replace("file:\\", "");
