@@ -13,9 +13,6 @@ namespace PELLELIO.wMBusHost
 		public unsafe int Open(uint dwPort, uint dwBaudrate, uint stickId)
 		{
 			Close();
-			m_hIMST = null;
-			m_hAMBERCOM = (void*)(-1);
-			m_hADEUNISCOM = (void*)(-1);
 			m_iStick = 0;
 			m_dwPort = 0;
 			switch (stickId)
