@@ -138,7 +138,7 @@ namespace ECSN
 
                 // The identification and app-type queries run only after Open reports success. If
                 // any check fails, uiLoggerFeature stays 0.
-                if (_MyECHost.Open((UInt32)m_DongleCom, 115200, 0, 0, 1, 0) > 0
+                if (_MyECHost.Open(m_DongleCom, 115200, 0, 0, 1, 0) > 0
                     && _MyECHost.SAIDENTIFIER == _MyECHost.GetManufacturerIdentification()
                     && _MyECHost.IsAppTypeSensor())
                 {
@@ -158,8 +158,7 @@ namespace ECSN
 
         private void textBoxSN_TextChanged(object sender, RoutedEventArgs e)
         {
-            string PCBAdress = new string(' ', 255);
-            PCBAdress = SN.Text;
+            string PCBAdress = SN.Text;
 
             try
             {
