@@ -1412,8 +1412,7 @@ namespace ECCollectorWin
                               _MywMBusStick = new wMBusHost.CwMBusHost();
                               if (0 < _MywMBusStick.Open(uiCOM, BaudRates[j], (int)WMBUSSTICK.AMBERSTICKS))
                               {
-                                  int temp = _MywMBusStick.GetStickID();
-                                  if (0 != temp)
+                                  if (0 != _MywMBusStick.GetStickID())
                                   {
                                       m_ComPort = uiCOM;
                                       m_BaudRate = BaudRates[j];
@@ -1666,12 +1665,12 @@ namespace ECCollectorWin
                   CurrentStick = (uint)(bUseIMST ? (int)WMBUSSTICK.IMSTSTICK : bUseAMBER ? (int)WMBUSSTICK.AMBERSTICKS : (int)WMBUSSTICK.ADEUNISSTICK);
                   if (0 < _MywMBusStick.Open(ComPort, m_BaudRate, CurrentStick))
                   {
-                      int temp = _MywMBusStick.GetStickID();
-                      if (0 != temp)
+                      int iStickID = _MywMBusStick.GetStickID();
+                      if (0 != iStickID)
                       {
                           // Any id not listed below, AMBERSTICKS included, gets the generic
                           // message.
-                          switch (temp)
+                          switch (iStickID)
                           {
                               case (int)WMBUSSTICK.IMSTSTICK:
                                   NewDataPackage(ECCollectorWin.Properties.Resources.ACTION_CONNECT, ECCollectorWin.Properties.Resources.ACTION_IMSTFOUND + " " + ComPort, "");
