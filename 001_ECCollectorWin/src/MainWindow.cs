@@ -2234,7 +2234,7 @@ namespace ECCollectorWin
         {
             TreeViewItem item = (TreeViewItem)sender;
             string newValue = "";
-            string temp = "";
+            string sMeterIdent = "";
             int j = 0;
 
             if (null != _MyECHost)
@@ -2265,7 +2265,7 @@ namespace ECCollectorWin
                                 case (int)METERDETAILS.OMSIDENTNUMBER:
                                     // The ident is kept for the alias lookup, which depends on the
                                     // ident index coming before the alias index.
-                                    temp = newValue;
+                                    sMeterIdent = newValue;
                                     newValue = ECCollectorWin.Properties.Resources.TREE_IDENTNUMBER + ": 0x" + newValue;
                                     break;
                                 case (int)METERDETAILS.OMSVERSION:
@@ -2279,7 +2279,7 @@ namespace ECCollectorWin
                                     break;
                                 case (int)METERDETAILS.OMSALIASNAME:
                                     string Result = new string(' ', 255);
-                                    GetPrivateProfileString("Alias", temp, "", Result, 255, IniName);
+                                    GetPrivateProfileString("Alias", sMeterIdent, "", Result, 255, IniName);
                                     newValue = ECCollectorWin.Properties.Resources.TREE_ALIAS + ": " + Result.TrimEnd(' ', '\0');
                                     break;
                                 case (int)METERDETAILS.OMSLASTREAD:
