@@ -720,10 +720,7 @@ namespace ECCollectorWin
 
         void DoFWUpdatePart2()
         {
-            // This local hides the iInstance field, but only inside this method. OnAutoConnect
-            // reads the field to build the INI section name, so using the field as the retry
-            // counter would change that section.
-            int iInstance;
+            int iRetry;
 
             try
             {
@@ -734,7 +731,7 @@ namespace ECCollectorWin
                 _MyECHost.Close();
                 _MyECHost = null;
 
-                iInstance = 0;
+                iRetry = 0;
                 // Each pass waits 5 s on the UI thread before reconnecting, so three passes can
                 // block the window for up to 15 s. If m_bConnected is still true, the first
                 // OnAutoConnect call takes its disconnect branch, and a later pass does the actual
@@ -743,8 +740,8 @@ namespace ECCollectorWin
                 {
                     System.Threading.Thread.Sleep(5000);
                     OnAutoConnect(null, null);
-                    iInstance++;
-                } while ((3 > iInstance) && (null == _MyECHost));
+                    iRetry++;
+                } while ((3 > iRetry) && (null == _MyECHost));
 
 
 
@@ -776,13 +773,13 @@ namespace ECCollectorWin
                     _MyECHost.Close();
                     _MyECHost = null;
 
-                    iInstance = 0;
+                    iRetry = 0;
                     do
                     {
                         System.Threading.Thread.Sleep(5000);
                         OnAutoConnect(null, null);
-                        iInstance++;
-                    } while ((3 > iInstance) && (null == _MyECHost));
+                        iRetry++;
+                    } while ((3 > iRetry) && (null == _MyECHost));
                 }
             }
             finally
