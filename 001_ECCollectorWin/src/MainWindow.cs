@@ -2590,7 +2590,7 @@ namespace ECCollectorWin
                     if (null != _MywMBusStick)
                     {
                         // Writes keys 0 to 5 in the new layout; the key is stored as typed.
-                        for (int j = 0; j <= 5; j++)
+                        for (int j = 0; j <= (int)METERDETAILS.OMSALIASNAME; j++)
                         {
                             sID = "Meter_" + INIIndex + "_ID_" + j;
 
@@ -2749,7 +2749,7 @@ namespace ECCollectorWin
 
             if ((null != _MywMBusStick) && (i < MAXMETERS))
             {
-                string sID = "Meter_" + i + "_ID_" + 0;
+                string sID = "Meter_" + i + "_ID_" + (int)METERDETAILSOLDINI.OMSMANUFACTOR;
 
                 string Result = new string(' ', 255);
                 GetPrivateProfileString(IMSTINIAPPNAMEV2, sID, "", Result, 255, IniName);
