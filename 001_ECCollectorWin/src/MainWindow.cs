@@ -1035,15 +1035,13 @@ namespace ECCollectorWin
 
 
         /// <summary>
-        /// The number of stick slots and the bound for several read loops. It also acts as the
-        /// factor 10 in the XML reading conversion.
+        /// The number of stick slots and the bound for several read loops.
         /// </summary>
         const int MAXMETERS   = 10;
         const int METERDETAILSCOUNT = 5;
 
         /// <summary>
-        /// The cap on the log list. It also serves as the Wh divisor 1000 in the XML reading
-        /// conversion.
+        /// The cap on the log list.
         /// </summary>
         const int MAXITEMSINCOLLECTION = 1000;
 
@@ -2944,13 +2942,10 @@ namespace ECCollectorWin
                                         string sReadingConvert = "--------.---";
                                         double result = double.Parse(sReadingValue, CultureInfo.InvariantCulture);
                                         int iPart = (int)result;
-                                        // MAXMETERS is 10 here and MAXITEMSINCOLLECTION is 1000
-                                        // further down, so this step yields the first decimal
-                                        // digit, rounded. For 123.46, iPart is 123 and iPoint is
-                                        // (int)(1234.6 + 0.5 - 1230) = 5. Changing either constant
-                                        // changes every logged reading, not just the slot count or
-                                        // the list cap.
-                                        int iPoint = (int)((10.0 * result + 0.5) - (MAXMETERS * iPart));
+                                        // This step yields the first decimal digit, rounded. For
+                                        // 123.46, iPart is 123 and iPoint is
+                                        // (int)(1234.6 + 0.5 - 1230) = 5.
+                                        int iPoint = (int)((10.0 * result + 0.5) - (10 * iPart));
 
                                         if ("Wh" == sMeterDetails)
                                         {
@@ -2958,8 +2953,8 @@ namespace ECCollectorWin
                                             // and rounded to one decimal. For 12345, iPart is 12
                                             // and iPoint is (12345 + 50 - 12000) / 100 = 3, so
                                             // 12.3 is logged.
-                                            iPart = (int)(result) / MAXITEMSINCOLLECTION;
-                                            iPoint = ((int)(result + 50.0 - MAXITEMSINCOLLECTION*iPart)) / 100;
+                                            iPart = (int)(result) / 1000;
+                                            iPoint = ((int)(result + 50.0 - 1000*iPart)) / 100;
                                         }
 
 
@@ -3168,16 +3163,14 @@ namespace ECCollectorWin
                                     string sReadingConvert = "--------.---";
                                     double result = double.Parse(sReadingValue, CultureInfo.InvariantCulture);
                                     int iPart = (int)result;
-                                    // This is the same conversion as in the collector branch.
-                                    // MAXMETERS acts as the factor 10 and MAXITEMSINCOLLECTION as
-                                    // the Wh divisor 1000, so 123.46 is logged as 123.5 and 12345
-                                    // Wh as 12.3.
-                                    int iPoint = (int)((10.0 * result + 0.5) - (MAXMETERS * iPart));
+                                    // This is the same conversion as in the collector branch, so
+                                    // 123.46 is logged as 123.5 and 12345 Wh as 12.3.
+                                    int iPoint = (int)((10.0 * result + 0.5) - (10 * iPart));
 
                                     if ("Wh" == sMeterDetails)
                                     {
-                                        iPart = (int)(result) / MAXITEMSINCOLLECTION;
-                                        iPoint = ((int)(result + 50.0 - MAXITEMSINCOLLECTION * iPart)) / 100;
+                                        iPart = (int)(result) / 1000;
+                                        iPoint = ((int)(result + 50.0 - 1000 * iPart)) / 100;
                                     }
 
                                     // The mask is padded the same way: "123.5--" becomes
