@@ -278,8 +278,8 @@ namespace ECCollectorWin
         /// </summary>
         private void OnOpenManual(object sender, RoutedEventArgs e)
         {
-            string temp = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\" + Path.GetFileName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-            string realPath = temp.Replace(@"file:\", "");
+            string AssemblyLocation = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\" + Path.GetFileName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+            string realPath = AssemblyLocation.Replace(@"file:\", "");
             realPath = realPath.Replace("Program\\ECCollectorWin.exe", "Docu\\") + Properties.Resources.HELPFILE;
             if (File.Exists(realPath))
             {
