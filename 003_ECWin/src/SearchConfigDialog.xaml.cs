@@ -114,7 +114,7 @@ namespace ECWin
                 if ((this.Baudrate != null) && (this.Baudrate.SelectedItem != null) && (this.Parity != null) && (this.Stopbits != null) && (this.SA1255 != null))
                 {
                     uint br = Convert.ToUInt32((((ComboBoxItem)Baudrate.SelectedItem).Tag.ToString()));
-                    uint trbr;
+                    uint itemBaudRate;
                     bool fixBaud = false;
                     if (Prot == MODBUSPROT)
                     {
@@ -127,14 +127,14 @@ namespace ECWin
 
                         foreach (ComboBoxItem cb in Baudrate.Items)
                         {
-                            trbr = Convert.ToUInt32(cb.Tag.ToString());
+                            itemBaudRate = Convert.ToUInt32(cb.Tag.ToString());
                             // Modbus allows only 9600 baud and above. If the current selection is
                             // below that, it has to be moved.
-                            if (trbr < 9600)
+                            if (itemBaudRate < 9600)
                             {
                                 cb.IsEnabled = false;
 
-                                if (trbr == br)
+                                if (itemBaudRate == br)
                                 {
                                     fixBaud = true;
                                 }
@@ -160,13 +160,13 @@ namespace ECWin
 
                         foreach (ComboBoxItem cb in Baudrate.Items)
                         {
-                            trbr = Convert.ToUInt32(cb.Tag.ToString());
+                            itemBaudRate = Convert.ToUInt32(cb.Tag.ToString());
                             // M-Bus allows only 38400 baud and below.
-                            if (trbr > 38400)
+                            if (itemBaudRate > 38400)
                             {
                                 cb.IsEnabled = false;
 
-                                if (trbr == br)
+                                if (itemBaudRate == br)
                                 {
                                     fixBaud = true;
                                 }
@@ -367,12 +367,12 @@ namespace ECWin
             string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\" + System.IO.Path.GetFileName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
 
             // The default value of the App Paths key holds the Adobe Reader executable path.
-            RegistryKey subkey1234 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\AcroRd32.exe");
-            String test1234 = null;
-            if (subkey1234 != null)
+            RegistryKey adobeReaderKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\AcroRd32.exe");
+            String adobeReaderPath = null;
+            if (adobeReaderKey != null)
             {
-                test1234 = subkey1234.GetValue("").ToString();
-                subkey1234.Close();
+                adobeReaderPath = adobeReaderKey.GetValue("").ToString();
+                adobeReaderKey.Close();
             }
 
             string fullPath = path.Replace("file:\\", "");
@@ -385,9 +385,9 @@ namespace ECWin
             // If the manual file is not there, nothing is opened.
             if (File.Exists(fullPath))
             {
-                if (test1234 != null)   // Adobe Reader
+                if (adobeReaderPath != null)   // Adobe Reader
                 {
-                    System.Diagnostics.Process.Start(test1234 + "", " " + hlpcommand + ECWin.Properties.Resources.HELPCOMMAND_ZOOM + " "
+                    System.Diagnostics.Process.Start(adobeReaderPath + "", " " + hlpcommand + ECWin.Properties.Resources.HELPCOMMAND_ZOOM + " "
                         + ECWin.Properties.Resources.HELPCOMMAND_QUOTATIONM + fullPath + ECWin.Properties.Resources.HELPCOMMAND_QUOTATIONM);
                 }
                 else                    // File Extenstion association
