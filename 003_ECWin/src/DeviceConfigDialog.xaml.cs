@@ -2515,11 +2515,11 @@ namespace ECWin
             // Open help file for this tab page, from Help key.
             string ExePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\" + Path.GetFileName(Assembly.GetExecutingAssembly().GetName().CodeBase);
             string strHelpFile;
-            using (RegistryKey ffMode = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\AcroRd32.exe"))
+            using (RegistryKey adobeReaderKey = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\AcroRd32.exe"))
             {
                 string pdfPath = null;
-                if (ffMode != null)
-                    pdfPath = ffMode.GetValue("").ToString();
+                if (adobeReaderKey != null)
+                    pdfPath = adobeReaderKey.GetValue("").ToString();
                 strHelpFile = ExePath.Replace(@"file:\", "");
                 strHelpFile = strHelpFile.Replace(@"Program\ECWin.exe", @"Docu\") + Properties.Resources.HELPFILE;
                 string strHelpCommand = "";
