@@ -903,18 +903,18 @@ namespace ECWin
 
             switch (m_ArticleNumber)
             {
-                case 1200:
-                case 1203:
-                case 1210:
-                case 1211:
-                case 1250:
-                case 1300:
-                case 1303:
-                case 1310:
-                case 1311:
-                case 4015:
-                case 4025:
-                case 4035:
+                case (uint)ARTICLENUMBER.ENERGYCAM2_RF:
+                case (uint)ARTICLENUMBER.ENERGYCAM2:
+                case (uint)ARTICLENUMBER.ENERGYCAM2_RFEXT:
+                case (uint)ARTICLENUMBER.ENERGYCAM2_DL:
+                case (uint)ARTICLENUMBER.ENERGYCAM2_RF_60S:
+                case (uint)ARTICLENUMBER.ENERGYCAM2_RF_45:
+                case (uint)ARTICLENUMBER.ENERGYCAM2_45:
+                case (uint)ARTICLENUMBER.ENERGYCAM2_RFEXT_45:
+                case (uint)ARTICLENUMBER.ENERGYCAM2_DL_45:
+                case (uint)ARTICLENUMBER.ENERGYCAM2_RF_JALBETIX:
+                case (uint)ARTICLENUMBER.ENERGYCAM2_RF_TALDEZA:
+                case (uint)ARTICLENUMBER.ENERGYCAM2_RF_OBLERO:
                     bEC2 = true;
                     break;
                 default:
