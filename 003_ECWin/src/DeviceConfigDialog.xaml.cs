@@ -2227,7 +2227,7 @@ namespace ECWin
                     m_iType = EWRAUTODETECT.PACKET_TYPE_FF;
                     m_bUseMBusIDReg = false;
                     m_Firmware = 0;
-                    m_ArticleNumber = 4035;
+                    m_ArticleNumber = (uint)ARTICLENUMBER.ENERGYCAM2_RF_OBLERO;
                     break;
                 case 2:
                     m_OEMCompany = (uint)ConfigParams.OEMFactoryMode.OEM_TALDEZA;
@@ -2241,16 +2241,16 @@ namespace ECWin
                     m_wMBusEnable = (bool)cspUse.IsChecked;
                     switch (m_ArticleNumber)
                     {
-                        case 1000:
-                        case 4020:
-                            m_ArticleNumber = 4020;
+                        case (uint)ARTICLENUMBER.ENERGYCAM_RF:
+                        case (uint)ARTICLENUMBER.ENERGYCAM_RF_TALDEZA:
+                            m_ArticleNumber = (uint)ARTICLENUMBER.ENERGYCAM_RF_TALDEZA;
                             break;
-                        case 1010:
-                        case 4021:
-                            m_ArticleNumber = 4021;
+                        case (uint)ARTICLENUMBER.ENERGYCAM_RFEXT:
+                        case (uint)ARTICLENUMBER.ENERGYCAM_RFEXT_TALDEZA:
+                            m_ArticleNumber = (uint)ARTICLENUMBER.ENERGYCAM_RFEXT_TALDEZA;
                             break;
                         default:
-                            m_ArticleNumber = 4025;
+                            m_ArticleNumber = (uint)ARTICLENUMBER.ENERGYCAM2_RF_TALDEZA;
                             break;
                     }
                     break;
@@ -2262,16 +2262,16 @@ namespace ECWin
                     m_bUseMBusIDReg = true;
                     switch (m_ArticleNumber)
                     {
-                        case 1000:
-                        case 4010:
-                            m_ArticleNumber = 4010;
+                        case (uint)ARTICLENUMBER.ENERGYCAM_RF:
+                        case (uint)ARTICLENUMBER.ENERGYCAM_RF_JALBETIX:
+                            m_ArticleNumber = (uint)ARTICLENUMBER.ENERGYCAM_RF_JALBETIX;
                             break;
-                        case 1200:
-                        case 4015:
-                            m_ArticleNumber = 4015;
+                        case (uint)ARTICLENUMBER.ENERGYCAM2_RF:
+                        case (uint)ARTICLENUMBER.ENERGYCAM2_RF_JALBETIX:
+                            m_ArticleNumber = (uint)ARTICLENUMBER.ENERGYCAM2_RF_JALBETIX;
                             break;
                         default:
-                            m_ArticleNumber = 4011;
+                            m_ArticleNumber = (uint)ARTICLENUMBER.ENERGYCAM_RFEXT_JALBETIX;
                             break;
                     }
                     break;
@@ -2291,17 +2291,17 @@ namespace ECWin
                     }
                     switch (m_ArticleNumber)
                     {
-                        case 4010:
-                        case 4020:
-                            m_ArticleNumber = 1000;
+                        case (uint)ARTICLENUMBER.ENERGYCAM_RF_JALBETIX:
+                        case (uint)ARTICLENUMBER.ENERGYCAM_RF_TALDEZA:
+                            m_ArticleNumber = (uint)ARTICLENUMBER.ENERGYCAM_RF;
                             break;
-                        case 4011:
-                        case 4021:
-                            m_ArticleNumber = 1010;
+                        case (uint)ARTICLENUMBER.ENERGYCAM_RFEXT_JALBETIX:
+                        case (uint)ARTICLENUMBER.ENERGYCAM_RFEXT_TALDEZA:
+                            m_ArticleNumber = (uint)ARTICLENUMBER.ENERGYCAM_RFEXT;
                             break;
-                        case 4015:
-                        case 4025:
-                            m_ArticleNumber = 1200;
+                        case (uint)ARTICLENUMBER.ENERGYCAM2_RF_JALBETIX:
+                        case (uint)ARTICLENUMBER.ENERGYCAM2_RF_TALDEZA:
+                            m_ArticleNumber = (uint)ARTICLENUMBER.ENERGYCAM2_RF;
                             break;
                     }
                     break;
