@@ -553,17 +553,17 @@ namespace ECWin
                                     if (lbi.Tag.ToString().Contains("OBLERO"))
                                         bOcr = false;
                                     break;
-                                case 256:
+                                case (uint)ConfigParams.OEMFactoryMode.OEM_SH:
                                     if (lbi.Tag.ToString().Contains("JALBETIX"))
                                         bOcr = true;
                                     break;
-                                case 512:
+                                case (uint)ConfigParams.OEMFactoryMode.OEM_TALDEZA:
                                     if (lbi.Tag.ToString().Contains("TALDEZA"))
                                         bOcr = true;
                                     if (lbi.Tag.ToString().Contains("BASIC"))
                                         bOcr = true;
                                     break;
-                                case 768:
+                                case (uint)ConfigParams.OEMFactoryMode.OEM_OBLERO:
                                     if (lbi.Tag.ToString().Contains("OBLERO"))
                                         bOcr = true;
                                     break;
