@@ -2309,8 +2309,8 @@ namespace ECWin
             m_Support = 0;
             if (true == (bool)SupportSaveConfig.IsChecked)
             {
-                m_Support += 1;
-                m_Support += 4;
+                m_Support += (uint)SASUPPORT.SUPPORT_SAVEREADING;
+                m_Support += (uint)SASUPPORT.SUPPORT_SAVECONFIG;
             }
         }
 
