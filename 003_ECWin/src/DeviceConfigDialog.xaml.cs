@@ -2113,7 +2113,7 @@ namespace ECWin
             {
                 case EWRFIRMWARE.FIRMWARE_T:
                 default:
-                    m_Firmware = 0;
+                    m_Firmware = EWRFIRMWARE.FIRMWARE_T;
                     break;
                 case EWRFIRMWARE.FIRMWARE_S:
                     m_Firmware = EWRFIRMWARE.FIRMWARE_S;
@@ -2226,7 +2226,7 @@ namespace ECWin
                     m_sKey = textBoxKey_OBLERO.Text;
                     m_iType = EWRAUTODETECT.PACKET_TYPE_FF;
                     m_bUseMBusIDReg = false;
-                    m_Firmware = 0;
+                    m_Firmware = EWRFIRMWARE.FIRMWARE_T;
                     m_ArticleNumber = (uint)ARTICLENUMBER.ENERGYCAM2_RF_OBLERO;
                     break;
                 case 2:
@@ -2236,7 +2236,7 @@ namespace ECWin
                     
                     m_MBusIDReg = GetNumberFromString(textBoxAddress_TALDEZA.Text, 8, true);
                     m_bUseMBusIDReg = true;
-                    m_Firmware = 2;
+                    m_Firmware = (uint)SAFIRMWARE.Q2;
                     m_TimeBaseTALDEZA = UInt32.Parse(timebase_TALDEZA.Text);
                     m_wMBusEnable = (bool)cspUse.IsChecked;
                     switch (m_ArticleNumber)
