@@ -289,11 +289,11 @@ namespace ECWin
             DefaultIdent.IsEnabled = m_bUseMBusIDReg;
             if (m_bUseMBusIDReg)
             {
-                m_MBusIDReg = (uint)ConfigInput.MBusIDReg;
+                m_MBusIDReg = ConfigInput.MBusIDReg;
                 textBoxIdent.Text = String.Format("{0:X08}", m_MBusIDReg);
             }
 
-            lFlag = (uint)((ConfigInput.ManInst ? (uint)WMBUSMODE.MODE_OCR_INSTANT : 0) + (ConfigInput.OMSEnabled ? (uint)WMBUSMODE.MODE_OMS : 0)) + ConfigInput.PacketType;
+            lFlag = (ConfigInput.ManInst ? (uint)WMBUSMODE.MODE_OCR_INSTANT : 0) + (ConfigInput.OMSEnabled ? (uint)WMBUSMODE.MODE_OMS : 0) + ConfigInput.PacketType;
 
             string sPossibleModel = "0x" + String.Format("{0:X06}", lFlag);
 
@@ -460,7 +460,7 @@ namespace ECWin
             }
             else
             {
-                m_NumDigits = (uint)Math.Min(3, Math.Max(m_NumDigits - 4, 0));
+                m_NumDigits = Math.Min(3, Math.Max(m_NumDigits - 4, 0));
                 NumDigitsPreset.SelectedIndex = (int)m_NumDigits;
             }
             m_NumDigitsPresetSelectedIndex = NumDigitsPreset.SelectedIndex;
@@ -616,7 +616,7 @@ namespace ECWin
             // Select Navigation bar item to display.
             if (ConfigInput.TabIndex > 0)
             {
-                m_TabIndex = (int)ConfigInput.TabIndex;
+                m_TabIndex = ConfigInput.TabIndex;
 
                 MenuListBox.SelectedIndex = 0;
                 iCount = 0;
