@@ -56,7 +56,7 @@ namespace ECWin
             this.ShowInTaskbar = false;
             this.ResizeMode = System.Windows.ResizeMode.NoResize;
             OKButton.IsEnabled = true;
-            if ((uint)Mode == 0)
+            if (Mode == 0)
             {
                 SearchDefault.IsChecked = true;
                 SearchCustom.IsChecked = false;
@@ -79,9 +79,9 @@ namespace ECWin
                 i++;
             }
             Parity.SelectedIndex = (int)iParity;
-            m_Parity = (uint)iParity;
+            m_Parity = iParity;
             Stopbits.SelectedIndex = (int)iStopbit;
-            m_Stopbit = (uint)iStopbit;
+            m_Stopbit = iStopbit;
             m_Protocol = Protocol;
             // The index is capped at 2 so that it stays within the three protocol items.
             Protokoll.SelectedIndex = Math.Min((int)m_Protocol, 2);
@@ -292,7 +292,7 @@ namespace ECWin
             m_Stopbit = Convert.ToUInt32(((ComboBoxItem)Stopbits.SelectedItem).Tag.ToString());
             m_Protocol = Convert.ToUInt32(((ComboBoxItem)Protokoll.SelectedItem).Tag.ToString());
             // Default search maps to AUTOSEARCH (0) and custom search to SEARCHSLAVE (1).
-            m_Mode = (uint)((bool)SearchDefault.IsChecked ? AUTOSEARCH : SEARCHSLAVE);
+            m_Mode = (bool)SearchDefault.IsChecked ? AUTOSEARCH : SEARCHSLAVE;
         }
 
         public uint New_Mode
