@@ -62,11 +62,10 @@ namespace PELLELIO.ECHost
 			m_pCollectorBuffer = (byte*)Module1.malloc(1024);
 			m_pCollectorMeterdata = (byte*)Module1.malloc(34);
 			m_CollectorMeterdataToken = 0;
-			String foo = "";
-			m_XMLFilename = foo;
-			m_SN = foo;
-			m_BMPDir = foo;
-			m_LastBMPFile = foo;
+			m_XMLFilename = "";
+			m_SN = "";
+			m_BMPDir = "";
+			m_LastBMPFile = "";
 		}
 
 		/// <summary>
@@ -98,11 +97,10 @@ namespace PELLELIO.ECHost
 			m_pCollectorBuffer = (byte*)Module1.malloc(1024);
 			m_pCollectorMeterdata = (byte*)Module1.malloc(34);
 			m_CollectorMeterdataToken = 0;
-			String foo = "";
-			m_XMLFilename = foo;
-			m_SN = foo;
-			m_BMPDir = foo;
-			m_LastBMPFile = foo;
+			m_XMLFilename = "";
+			m_SN = "";
+			m_BMPDir = "";
+			m_LastBMPFile = "";
 		}
 
 		/// <summary>
