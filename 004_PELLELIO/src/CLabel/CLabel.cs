@@ -57,9 +57,8 @@ namespace PELLELIO.CLabel
 		{
 			bMach4Printer = false;
 			bA4PlusPrinter = false;
-			String foo = "";
-			m_COM = foo;
-			m_SN = foo;
+			m_COM = "";
+			m_SN = "";
 		}
 
 		private unsafe void cleanup()
