@@ -246,15 +246,15 @@ namespace PELLELIO.ECHost
 			pFWStatus = m_fwupdateStatus;
 			if (pFWStatus != null)
 			{
-				Marshal.WriteByte((IntPtr)(&((EnergyCamHost_FWUpdateStatusPrivate*)pFWStatus)->STOP_REQUEST), 1);
+				Marshal.WriteByte((IntPtr)(&pFWStatus->STOP_REQUEST), 1);
 				do
 				{
 					Module1.Sleep(1000);
-				} while (try1-- > 0 && 0 == Marshal.ReadByte((IntPtr)(&((EnergyCamHost_FWUpdateStatusPrivate*)m_fwupdateStatus)->FINISHED)));
+				} while (try1-- > 0 && 0 == Marshal.ReadByte((IntPtr)(&m_fwupdateStatus->FINISHED)));
 				// The status is deleted even if FINISHED never became set; the return value tells
 				// the caller whether the stop completed.
 				pFWStatus = m_fwupdateStatus;
-				bRet = Marshal.ReadByte((IntPtr)(&((EnergyCamHost_FWUpdateStatusPrivate*)pFWStatus)->FINISHED)) != 0;
+				bRet = Marshal.ReadByte((IntPtr)(&pFWStatus->FINISHED)) != 0;
 
 				//fixfor memoryleak
 				Module1.delete(pFWStatus);
