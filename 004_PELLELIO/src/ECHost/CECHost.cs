@@ -190,7 +190,7 @@ namespace PELLELIO.ECHost
 				iTemp ^= (UInt16)(iTemp >> 1);
 
 				wCrc16 <<= 8;
-				wCrc16 ^= (UInt16)((UInt16)iTemp ^ (UInt16)((UInt16)iTemp << 15) ^ (UInt16)((UInt16)iTemp << 2));
+				wCrc16 ^= (UInt16)(iTemp ^ (UInt16)(iTemp << 15) ^ (UInt16)(iTemp << 2));
 			}
 			return wCrc16;
 		}
