@@ -119,13 +119,13 @@ namespace PELLELIO.ECHost
 			m_ctx = null;
 			m_fwupdateStatus = null;
 			SAIDENTIFIER = 0x18BC;
-			byte* tempptr = m_pCollectorBuffer;
-			if (tempptr != null)
-				Module1.free(tempptr);
+			byte* buffer = m_pCollectorBuffer;
+			if (buffer != null)
+				Module1.free(buffer);
 			m_pCollectorBuffer = null;
-			tempptr = m_pCollectorMeterdata;
-			if (tempptr != null)
-				Module1.free(tempptr);
+			buffer = m_pCollectorMeterdata;
+			if (buffer != null)
+				Module1.free(buffer);
 			m_pCollectorMeterdata = null;
 		}
 
