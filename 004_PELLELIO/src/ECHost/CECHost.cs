@@ -264,22 +264,22 @@ namespace PELLELIO.ECHost
 		}
 
 		/// <summary>
-		/// Recursive square-and-multiply. The modulus fits in 32 bits, so foo*foo stays below 2^64
+		/// Recursive square-and-multiply. The modulus fits in 32 bits, so halfPower*halfPower stays below 2^64
 		/// and cannot overflow UInt64. x = 0 returns 1 without reducing by m.
 		/// </summary>
 		private UInt64 powmod_ulong(UInt32 b, UInt32 x, UInt32 m)
 		{
-			UInt64 foo;
+			UInt64 halfPower;
 			UInt64 res;
 
 			if (0 == x)
 				return 1;
 
-			foo = powmod_ulong(b, x >> 1, m);
+			halfPower = powmod_ulong(b, x >> 1, m);
 			if (1 == (x & 1))
-				res = ((foo * foo) % m) * b % m;
+				res = ((halfPower * halfPower) % m) * b % m;
 			else
-				res = ((foo * foo) % m);
+				res = ((halfPower * halfPower) % m);
 
 			return res;
 		}
