@@ -35,22 +35,22 @@ namespace PELLELIO.wMBusHost
 		private unsafe void cleanup()
 		{
 			m_dwPort = 0;
-			void* ptr1, ptr3, ptr2;
-			ptr1 = m_hIMST;
-			if (ptr1 != null)
-				Module1.IMST_CloseDevice(ptr1);
-			ptr2 = m_hAMBERCOM;
-			if (ptr2 != (void*)(-1))
-				Module1.AMBER_CloseDevice(ptr2);
-			ptr3 = m_hADEUNISCOM;
-			if (ptr3 != (void*)(-1))
-				Module1.ADEUNIS_CloseDevice(ptr3);
+			void* hIMST, hADEUNISCOM, hAMBERCOM;
+			hIMST = m_hIMST;
+			if (hIMST != null)
+				Module1.IMST_CloseDevice(hIMST);
+			hAMBERCOM = m_hAMBERCOM;
+			if (hAMBERCOM != (void*)(-1))
+				Module1.AMBER_CloseDevice(hAMBERCOM);
+			hADEUNISCOM = m_hADEUNISCOM;
+			if (hADEUNISCOM != (void*)(-1))
+				Module1.ADEUNIS_CloseDevice(hADEUNISCOM);
 			m_hIMST = null;
 			m_hAMBERCOM = (void*)(-1);
 			m_hADEUNISCOM = (void*)(-1);
-			byte* PTmp = m_pCollectorMeterdata;
-			if (PTmp != null)
-				Module1.free(PTmp);
+			byte* buffer = m_pCollectorMeterdata;
+			if (buffer != null)
+				Module1.free(buffer);
 			m_pCollectorMeterdata = null;
 		}
 
@@ -60,16 +60,16 @@ namespace PELLELIO.wMBusHost
 		/// </summary>
 		public unsafe int Close()
 		{
-			void* ptr1, ptr3, ptr2;
-			ptr1 = m_hIMST;
-			if (ptr1 != null)
-				Module1.IMST_CloseDevice(ptr1);
-			ptr2 = m_hAMBERCOM;
-			if (ptr2 != (void*)(-1))
-				Module1.AMBER_CloseDevice(ptr2);
-			ptr3 = m_hADEUNISCOM;
-			if (ptr3 != (void*)(-1))
-				Module1.ADEUNIS_CloseDevice(ptr3);
+			void* hIMST, hADEUNISCOM, hAMBERCOM;
+			hIMST = m_hIMST;
+			if (hIMST != null)
+				Module1.IMST_CloseDevice(hIMST);
+			hAMBERCOM = m_hAMBERCOM;
+			if (hAMBERCOM != (void*)(-1))
+				Module1.AMBER_CloseDevice(hAMBERCOM);
+			hADEUNISCOM = m_hADEUNISCOM;
+			if (hADEUNISCOM != (void*)(-1))
+				Module1.ADEUNIS_CloseDevice(hADEUNISCOM);
 			m_hIMST = null;
 			m_hAMBERCOM = (void*)(-1);
 			m_hADEUNISCOM = (void*)(-1);
