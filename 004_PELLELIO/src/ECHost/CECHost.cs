@@ -119,13 +119,11 @@ namespace PELLELIO.ECHost
 			m_ctx = null;
 			m_fwupdateStatus = null;
 			SAIDENTIFIER = 0x18BC;
-			byte* buffer = m_pCollectorBuffer;
-			if (buffer != null)
-				Module1.free(buffer);
+			if (m_pCollectorBuffer != null)
+				Module1.free(m_pCollectorBuffer);
 			m_pCollectorBuffer = null;
-			buffer = m_pCollectorMeterdata;
-			if (buffer != null)
-				Module1.free(buffer);
+			if (m_pCollectorMeterdata != null)
+				Module1.free(m_pCollectorMeterdata);
 			m_pCollectorMeterdata = null;
 		}
 
@@ -324,15 +322,15 @@ namespace PELLELIO.ECHost
 				// currwptr points at the B byte; R and G are written at -2 and -1. Row 1 starts at
 				// 1280 + 2 = 1282.
 				int currwptr = (y * (320 * (3 + 1))) + 2;
-				byte* pYptr2 = pInput + ((80 + y) * 320);
+				byte* pUVptr = pInput + ((80 + y) * 320);
 				byte* pYptr1 = pInput + (y * 320);
 				for (x = 0; x < 320; ++x)
 				{
 					Y = *(pYptr1 + x);
 					// Each even/odd pixel pair shares one U (at the even column) and one V (at the
 					// odd column).
-					U = *(pYptr2 + (x & ~1)) - 128;
-					V = *(pYptr2 + (x | 0x1)) - 128;
+					U = *(pUVptr + (x & ~1)) - 128;
+					V = *(pUVptr + (x | 0x1)) - 128;
 
 					// The first 23 pixels of row 0 are written as grey from Y alone and skip the
 					// colour terms.

@@ -35,22 +35,17 @@ namespace PELLELIO.wMBusHost
 		private unsafe void cleanup()
 		{
 			m_dwPort = 0;
-			void* hIMST, hADEUNISCOM, hAMBERCOM;
-			hIMST = m_hIMST;
-			if (hIMST != null)
-				Module1.IMST_CloseDevice(hIMST);
-			hAMBERCOM = m_hAMBERCOM;
-			if (hAMBERCOM != (void*)(-1))
-				Module1.AMBER_CloseDevice(hAMBERCOM);
-			hADEUNISCOM = m_hADEUNISCOM;
-			if (hADEUNISCOM != (void*)(-1))
-				Module1.ADEUNIS_CloseDevice(hADEUNISCOM);
+			if (m_hIMST != null)
+				Module1.IMST_CloseDevice(m_hIMST);
+			if (m_hAMBERCOM != (void*)(-1))
+				Module1.AMBER_CloseDevice(m_hAMBERCOM);
+			if (m_hADEUNISCOM != (void*)(-1))
+				Module1.ADEUNIS_CloseDevice(m_hADEUNISCOM);
 			m_hIMST = null;
 			m_hAMBERCOM = (void*)(-1);
 			m_hADEUNISCOM = (void*)(-1);
-			byte* buffer = m_pCollectorMeterdata;
-			if (buffer != null)
-				Module1.free(buffer);
+			if (m_pCollectorMeterdata != null)
+				Module1.free(m_pCollectorMeterdata);
 			m_pCollectorMeterdata = null;
 		}
 
@@ -60,16 +55,12 @@ namespace PELLELIO.wMBusHost
 		/// </summary>
 		public unsafe int Close()
 		{
-			void* hIMST, hADEUNISCOM, hAMBERCOM;
-			hIMST = m_hIMST;
-			if (hIMST != null)
-				Module1.IMST_CloseDevice(hIMST);
-			hAMBERCOM = m_hAMBERCOM;
-			if (hAMBERCOM != (void*)(-1))
-				Module1.AMBER_CloseDevice(hAMBERCOM);
-			hADEUNISCOM = m_hADEUNISCOM;
-			if (hADEUNISCOM != (void*)(-1))
-				Module1.ADEUNIS_CloseDevice(hADEUNISCOM);
+			if (m_hIMST != null)
+				Module1.IMST_CloseDevice(m_hIMST);
+			if (m_hAMBERCOM != (void*)(-1))
+				Module1.AMBER_CloseDevice(m_hAMBERCOM);
+			if (m_hADEUNISCOM != (void*)(-1))
+				Module1.ADEUNIS_CloseDevice(m_hADEUNISCOM);
 			m_hIMST = null;
 			m_hAMBERCOM = (void*)(-1);
 			m_hADEUNISCOM = (void*)(-1);
