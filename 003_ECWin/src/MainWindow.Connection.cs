@@ -142,7 +142,7 @@ namespace ECWin
                         break;
 
                       // The pause lets the status be shown before Open, which blocks this thread.
-                      Thread.Sleep(STATUSUPDATEINSTALLINSEC);
+                      Thread.Sleep(10);
 
                       _MyECHost = new CECHost();
                       // Automatic mode always opens with parity 0 and stop bit 0. m_SearchParity
@@ -266,7 +266,7 @@ namespace ECWin
                   if (m_ComPort > 0)
                     break;
 
-                  Thread.Sleep(STATUSUPDATEINSTALLINSEC);
+                  Thread.Sleep(10);
 
                   _MyECHost = new CECHost();
 

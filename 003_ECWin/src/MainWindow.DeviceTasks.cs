@@ -100,7 +100,7 @@ namespace ECWin
                                 break;
 
                             case 2:
-                                value = value + string.Format("{0:00}", confidence / STATUSUPDATEINSTALLINSEC);
+                                value = value + string.Format("{0:00}", confidence / 10);
                                 break;
 
                             case 3:
@@ -566,7 +566,7 @@ namespace ECWin
                                 loop = 0;
                                 // These sleeps run on the dispatcher thread, so the window stops
                                 // responding while the device copies and captures.
-                                Thread.Sleep(MAXITEMSINCOLLECTION);
+                                Thread.Sleep(1000);
                                 do
                                 {
                                     result = this._MyECHost.GetPictureCount(ref newPictureCount);

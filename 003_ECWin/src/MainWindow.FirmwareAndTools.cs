@@ -825,9 +825,9 @@ namespace ECWin
                 long retCode = 0;
                 try
                 {
-                    // Only input of exactly DeviceTaskWaitingNext characters is decoded. Result
+                    // Only input of exactly 19 characters is decoded. Result
                     // code 7 is also used for wrong length and for exceptions.
-                    if (MySN.Length == DeviceTaskWaitingNext)
+                    if (MySN.Length == 19)
                     {
                         retCode = _MyECHost.SerialNumber2ID(ref MySN, ref bCable, ref iHW);
                         // Written as "<id> - C|R - <hw>". OnSNCALC parses this same layout back.
@@ -897,14 +897,14 @@ namespace ECWin
                     return;
                 }
 
-                // The cable marker is expected at offset DeviceTaskWaitingNext. If neither "- C"
+                // The cable marker is expected at offset 19. If neither "- C"
                 // nor "- R" is found, bChecksumOK stays 0 and the input is rejected below.
-                if (MyCPUID.Substring(DeviceTaskWaitingNext, 3) == "- C")
+                if (MyCPUID.Substring(19, 3) == "- C")
                 {
                     bCable = 1;
                     bChecksumOK++;
                 }
-                if (MyCPUID.Substring(DeviceTaskWaitingNext, 3) == "- R")
+                if (MyCPUID.Substring(19, 3) == "- R")
                 {
                     bChecksumOK++;
                 }
@@ -914,8 +914,8 @@ namespace ECWin
                     bChecksumOK = 0;
 
 
-                MyTrySN = MyCPUID.Substring(0, DeviceTaskNotDone);
-                if (MyTrySN.Length != DeviceTaskNotDone || (bChecksumOK == 0))
+                MyTrySN = MyCPUID.Substring(0, 18);
+                if (MyTrySN.Length != 18 || (bChecksumOK == 0))
                 {
                     CPUID.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Red);
                     return;

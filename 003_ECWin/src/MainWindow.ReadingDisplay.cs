@@ -91,15 +91,15 @@ namespace ECWin
         }
 
         /// <summary>
-        /// Adds the low nibble of iG to DeviceTaskRunning, then doubles the sum once for each of
-        /// the four shifted DeviceTaskRunning positions that is set in iG.
+        /// Adds the low nibble of iG to 16, then doubles the sum once for each of bits 4 to 7
+        /// that is set in iG.
         /// </summary>
         private int Gain2int(int iG)
         {
-            int iRes = (DeviceTaskRunning + (iG & 0x0F));
+            int iRes = (16 + (iG & 0x0F));
             for (int i = 0; i < 4; i++)
             {
-                if ((DeviceTaskRunning << i & iG) > 0)
+                if ((0x10 << i & iG) > 0)
                 {
                     iRes *= 2;
                 }

@@ -516,7 +516,7 @@ namespace ECWin
             }
 
             // The second phase waits for a valid OCR result. It keeps polling while the result
-            // still equals DeviceGivingUp.
+            // still is 0xfffd (ongoing).
             i = 21;
             do
             {
@@ -526,7 +526,7 @@ namespace ECWin
                 Status = _MyECHost.GetResultOCRValid(ref Result);
 
                 i--;
-            } while ((i >= 0) && ((Status == -1) || ((Status == 0) && (Result == (int)DeviceGivingUp))));
+            } while ((i >= 0) && ((Status == -1) || ((Status == 0) && (Result == 0xfffd))));
 
             if (CheckFatalErrorOnModbus(Status))
             {

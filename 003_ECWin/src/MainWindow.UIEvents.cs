@@ -512,15 +512,15 @@ namespace ECWin
                         {
                             int iError = 0;
                             long lIDNumber = GetwMBUSIdentNumber();
-                            int iMaxItemsInCollection = MAXITEMSINCOLLECTION;
+                            int iProductID = 1000;
 
                             if (_MyECHost.IsCableVersion())
-                                iMaxItemsInCollection = 1003;           // max counter for cable label
+                                iProductID = 1003;           // product ID of the cable version
 
                             // Logging wins over the cable value when both apply, because it is
                             // assigned last.
                             if(IsDataLoggerEnabled())
-                                iMaxItemsInCollection = 1011;           // max counter for Logging
+                                iProductID = 1011;           // product ID with data logger
 
                             if (Directory.Exists(MyAppPath))
                             {
@@ -634,11 +634,11 @@ namespace ECWin
                                     if (System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftShift) ||
                                         System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.RightShift))
                                     {
-                                        _MyLabel = new CLabel("A4+", sComPort, iBaudRate, iMaxItemsInCollection, m_MySN, "0", "0", lIDNumber);
+                                        _MyLabel = new CLabel("A4+", sComPort, iBaudRate, iProductID, m_MySN, "0", "0", lIDNumber);
                                     }
                                     else
                                     {
-                                        _MyLabel = new CLabel("Mach4", sComPort, iBaudRate, iMaxItemsInCollection, m_MySN, "0", "0", lIDNumber);
+                                        _MyLabel = new CLabel("Mach4", sComPort, iBaudRate, iProductID, m_MySN, "0", "0", lIDNumber);
                                     }
                                     iError = _MyLabel.CreateCELabelFileEC2(MyAppPath, System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase).Replace(@"file:\", ""));
                                 }
