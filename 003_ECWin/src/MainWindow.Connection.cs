@@ -50,7 +50,7 @@ namespace ECWin
         {
           switch (m_SearchMode)
           {
-          case 0: // Automatic Mode start
+          case AUTOSEARCH: // Automatic Mode start
             for (int LCBaudRate = 0; LCBaudRate < BaudRates.Length; LCBaudRate++)
             {
               // Index 0 stands for the port saved in the INI file and sSerialPorts is read at
@@ -101,14 +101,14 @@ namespace ECWin
                       }
                       // The low 20 bits hold the baud number and bit 0x100000 marks M-Bus, so
                       // 0x100960 shows as "2400" with IsMBUS true.
-                      MyValueString  = (BaudRates[Math.Min(LCBaudRate, BaudRates.Length - 1)] & 0xFFFFFu).ToString() ?? "";
+                      MyValueString  = (BaudRates[Math.Min(LCBaudRate, BaudRates.Length - 1)] & BAUDRATEMASK).ToString() ?? "";
                       // Left-pads to 7 characters: "2400" becomes "   2400" and "115200" becomes "
                       // 115200". The do-while always adds at least one space.
                       do { MyValueString  = " " + MyValueString; } while(MyValueString.Length < 7);
                       if (m_ComPort == 0)
                       {
                         bool IsMBUS;
-                        if ((BaudRates[Math.Min(LCBaudRate, BaudRates.Length - 1)] & 0x100000u) == 0x100000u)
+                        if ((BaudRates[Math.Min(LCBaudRate, BaudRates.Length - 1)] & WIREDMBUSMODE) == WIREDMBUSMODE)
                           IsMBUS = true;
                         else
                           IsMBUS = false;
@@ -245,8 +245,8 @@ namespace ECWin
                   do { MyValueString  = " " + MyValueString; } while(MyValueString.Length < 7);
                   if (m_ComPort == 0)
                   {
-                    StatusUpdateString = "COM" + ComPort + " " + (m_SearchProt == 1 ? Properties.Resources.TEXT_MBUS : Properties.Resources.TEXT_MODBUS) + MyValueString + " - Adr " + m_SearchSlaveAdr;
-                    DeviceUpdateString = "COM" + ComPort + " " + (m_SearchProt == 1 ? Properties.Resources.TEXT_MBUS : Properties.Resources.TEXT_MODBUS) + MyValueString + ", 8" + ((EXPIFC_PARITY)(int)m_SearchParity).ToString("G") + (m_SearchStopbit + 1) + " - Adr " + m_SearchSlaveAdr;
+                    StatusUpdateString = "COM" + ComPort + " " + (m_SearchProt == MBUSPROTOCOL ? Properties.Resources.TEXT_MBUS : Properties.Resources.TEXT_MODBUS) + MyValueString + " - Adr " + m_SearchSlaveAdr;
+                    DeviceUpdateString = "COM" + ComPort + " " + (m_SearchProt == MBUSPROTOCOL ? Properties.Resources.TEXT_MBUS : Properties.Resources.TEXT_MODBUS) + MyValueString + ", 8" + ((EXPIFC_PARITY)(int)m_SearchParity).ToString("G") + (m_SearchStopbit + 1) + " - Adr " + m_SearchSlaveAdr;
                   }
                   else
                   {
@@ -271,14 +271,14 @@ namespace ECWin
                   _MyECHost = new CECHost();
 
                   // With m_SearchProt 1 the M-Bus bit is added, so 2400 is passed as 0x100960.
-                  Int32 iDEFound = _MyECHost.Open(ComPort, m_SearchBaud + (uint)(m_SearchProt == 1 ? 0x100000u : 0), m_SearchParity, m_SearchStopbit, m_SearchSlaveAdr, iUsesSimulator);
+                  Int32 iDEFound = _MyECHost.Open(ComPort, m_SearchBaud + (m_SearchProt == MBUSPROTOCOL ? WIREDMBUSMODE : 0), m_SearchParity, m_SearchStopbit, m_SearchSlaveAdr, iUsesSimulator);
 
                   if (iDEFound > 0)
                   {
                     // UART Test is passed then remember
                     if (_MyECHost.SAIDENTIFIER == _MyECHost.GetManufacturerIdentification() && _MyECHost.IsAppTypeSensor())
                     {
-                      m_BaudRate     = m_SearchBaud + (uint)(m_SearchProt == 1 ? 0x100000u : 0);
+                      m_BaudRate     = m_SearchBaud + (m_SearchProt == MBUSPROTOCOL ? WIREDMBUSMODE : 0);
                       m_Parity       = m_SearchParity;
                       m_Stopbit      = m_SearchStopbit;
                       m_ComPort      = ComPort;
@@ -467,7 +467,7 @@ namespace ECWin
               NewEventPackage(Properties.Resources.ACTION_CONNECT, Properties.Resources.ACTION_ENERGYCAMFOUND + ComPort, "");
             }
 
-            NewEventPackage(Properties.Resources.ACTION_CONNECTDETAILS, (IsModBus() ? Properties.Resources.TEXT_MODBUS : Properties.Resources.TEXT_MBUS) + " " + (BaudRate & 0xFFFFFu) + ", 8" + ((EXPIFC_PARITY)(int)Parity).ToString("G") + (Stopbit + 1) + " - Adr  " + SlaveAddress, "");
+            NewEventPackage(Properties.Resources.ACTION_CONNECTDETAILS, (IsModBus() ? Properties.Resources.TEXT_MODBUS : Properties.Resources.TEXT_MBUS) + " " + (BaudRate & BAUDRATEMASK) + ", 8" + ((EXPIFC_PARITY)(int)Parity).ToString("G") + (Stopbit + 1) + " - Adr  " + SlaveAddress, "");
 
             UpdateECStatusInfo();
 

@@ -366,10 +366,10 @@ namespace ECWin
                                     m_SlaveAddress = DeviceConfigOutput.SlaveAddress;
                                     // The protocol flag is packed into the upper bits of
                                     // m_BaudRate, and Modbus adds nothing. Other protocols add
-                                    // 0x10 << 16 = 0x100000 = 1048576, so 19200 baud without
+                                    // WIREDMBUSMODE = 0x100000 = 1048576, so 19200 baud without
                                     // Modbus becomes 19200 + 1048576 = 1067776.
                                     // OnConnectwithDetails receives this packed value.
-                                    m_BaudRate = DeviceConfigOutput.BaudRate + ((DeviceConfigOutput.bProtisModbus) ? (UInt32)0 : (UInt32)(0x10 << 16));
+                                    m_BaudRate = DeviceConfigOutput.BaudRate + ((DeviceConfigOutput.bProtisModbus) ? (UInt32)0 : WIREDMBUSMODE);
                                     m_Parity = DeviceConfigOutput.Parity;
                                     m_Stopbit = DeviceConfigOutput.Stopbit;
 

@@ -862,7 +862,7 @@ namespace ECWin
         {
             // Bit 0x100000 of m_BaudRate marks a connection that is not Modbus. For example, 9600
             // counts as Modbus and 9600|0x100000 does not.
-            return ((this.m_BaudRate & 0x100000) != 0x100000);
+            return ((this.m_BaudRate & WIREDMBUSMODE) != WIREDMBUSMODE);
         }
 
         private void OnConfig(object sender, RoutedEventArgs e)

@@ -559,8 +559,8 @@ namespace ECWin
                     // Bit 0x100000 of m_BaudRate marks a bus link. It is masked off so the rest is
                     // the plain baud rate.
                     iFWUpateTimeRemaining = iFWUpateTimeinSec = CalcFirmwareUpdatetime(
-                                        ((m_BaudRate & (uint)0x100000) == (uint)0x100000),
-                                        (uint)fi.Length, (m_BaudRate & ~(uint)0x100000));
+                                        ((m_BaudRate & WIREDMBUSMODE) == WIREDMBUSMODE),
+                                        (uint)fi.Length, (m_BaudRate & ~WIREDMBUSMODE));
 
                     // Only long transfers ask for confirmation. Declining returns before any UI or
                     // thread state is touched.

@@ -229,8 +229,8 @@ namespace ECWin
                     {
                         // Bit 0x100000 of m_BaudRate is passed as a separate flag, and the other
                         // bits are passed as the baud rate.
-                        if (CalcBMPSavetime((this.m_BaudRate & (uint) 0x100000U) == 0x100000U,
-                            (this.m_BaudRate & 0xFFEFFFFF)) > 30)
+                        if (CalcBMPSavetime((this.m_BaudRate & WIREDMBUSMODE) == WIREDMBUSMODE,
+                            (this.m_BaudRate & ~WIREDMBUSMODE)) > 30)
                         {
                             // The question is asked only once while the save time stays above 30.
                             // It is re-armed as soon as the save time drops to 30 or below.

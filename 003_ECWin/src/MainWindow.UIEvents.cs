@@ -161,17 +161,17 @@ namespace ECWin
                 // The protocol choice travels in the baud rate value. Protocol=1 adds bit
                 // 0x100000, so 9600 becomes 9600 + 1048576 = 1058176. Any other Protocol value,
                 // including the default "0", leaves the rate as read.
-                m_BaudRate = uint.Parse(_strBaudrate) + (uint)(_strProtocoll == 1.ToString()? 0x100000:0);		//Baudrate
+                m_BaudRate = uint.Parse(_strBaudrate) + (_strProtocoll == 1.ToString()? WIREDMBUSMODE:0);		//Baudrate
                 m_Parity = (uint)int.Parse(_strParity);			//Parity
                 m_Stopbit = (uint)int.Parse(_strStopbit);			//StopBit
                 m_SlaveAddress = (uint)int.Parse(_strSlaveAdr);	//Slave Address
 
                 // In search mode 1 the saved COM port is kept, but the serial settings and slave
                 // address come from the search values.
-                if (m_SearchMode == 1)
+                if (m_SearchMode == SEARCHSLAVE)
                 {
                     m_SlaveAddress = m_SearchSlaveAdr;
-                    m_BaudRate = m_SearchBaud + (uint)(m_SearchProt == 1? 0x100000:0);		//Baudrate
+                    m_BaudRate = m_SearchBaud + (m_SearchProt == MBUSPROTOCOL? WIREDMBUSMODE:0);		//Baudrate
                     m_Parity = m_SearchParity;			//Parity
                     m_Stopbit = m_SearchStopbit;			//StopBit
                 }
