@@ -932,7 +932,7 @@ namespace ECWin
                         InstallwithLogging++;
                         if (Keyboard.IsKeyDown(Key.LeftCtrl))
                         {
-                            InstallwithLogging = InstallwithLogging | 1048576;
+                            InstallwithLogging = InstallwithLogging | LOGCOLOR_AS_BMP;
                         }
                     }
 

@@ -533,7 +533,7 @@ namespace ECWin
                             this._MyECHost.GetPictureCount(ref oldPictureCount);
                             pictureCount = captureCount;
                         }
-                        if (pictureCount >= (this.InstallwithLogging & 0xfffff))
+                        if (pictureCount >= (this.InstallwithLogging & LOGCOLOR_MASK))
                         {
                             this.InstallwithLogging++;
                             this.iDeviceRetryCounter = 0;
@@ -750,10 +750,10 @@ namespace ECWin
             if (Keyboard.IsKeyDown(Key.RightShift) || Keyboard.IsKeyDown(Key.LeftShift))
             {
                 this.InstallwithLogging++;
-                this.InstallwithLogging |= 0x100000;
+                this.InstallwithLogging |= LOGCOLOR_AS_BMP;
                 if (Keyboard.IsKeyDown(Key.LeftCtrl))
                 {
-                    this.InstallwithLogging &= 0xfffff;
+                    this.InstallwithLogging &= LOGCOLOR_MASK;
                 }
             }
             if (this._MyECHost != null)

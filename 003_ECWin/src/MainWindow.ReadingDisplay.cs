@@ -275,7 +275,7 @@ namespace ECWin
                             {
                                 iBmpCounter = _MyECHost.Log2BMPFile(Path.GetDirectoryName(XMLLogFile), true);
                             }
-                            else if ((this.InstallwithLogging & 0x100000U) == 0x100000U)
+                            else if ((this.InstallwithLogging & LOGCOLOR_AS_BMP) == LOGCOLOR_AS_BMP)
                             {
                                 iBmpCounter = _MyECHost.Log2BMPFile(Path.GetDirectoryName(XMLLogFile), false);
                             }
