@@ -562,7 +562,7 @@ namespace ECWin
             }
 
             // jump into read mode
-            if (iDeviceStatus == 0x1011)
+            if (iDeviceStatus == (int)DeviceStatus.DeviceInstalled)
             {
               UpdateTick = ReadingUpdateInSec;
               iDeviceTask = DeviceOCRRead;

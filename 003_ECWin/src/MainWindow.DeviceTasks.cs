@@ -146,13 +146,11 @@ namespace ECWin
                             itemMessage = " " + ECWin.Properties.Resources.ACTION_TIMEOUT + " ";
                             if (!bForceOMSCheck)
                             {
-                                // The added value is decimal 20, which is 0x14, one of the task
-                                // states the timer tick switches on.
-                                this.iDeviceStatus += 20;
+                                this.iDeviceStatus += DeviceTaskTimeout;
                             }
                             else
                             {
-                                this.iDeviceStatus = 0x3015;
+                                this.iDeviceStatus = (int)DeviceStatus.DeviceInstallationFailedDueToCsp;
                             }
                             break;
 
@@ -180,7 +178,7 @@ namespace ECWin
                             }
                             else
                             {
-                                this.iDeviceStatus = 0x3015;
+                                this.iDeviceStatus = (int)DeviceStatus.DeviceInstallationFailedDueToCsp;
                             }
                             break;
 
@@ -313,7 +311,7 @@ namespace ECWin
                     // once per update.
                     if (1 == this.iFWCopyStatus)
                     {
-                        this.UpdateDeviceStatus(this.bFWUpdateAutoInstallinON ? 6 : 5);
+                        this.UpdateDeviceStatus(this.bFWUpdateAutoInstallinON ? DeviceUpdateingFWBootInst : DeviceUpdateingFWBoot);
                         this.iFWCopyStatus++;
                     }
                 }
@@ -384,7 +382,7 @@ namespace ECWin
                         this.UpdateTick = this.ReadingUpdateInSec;
                     }
                     this.UpdateDeviceStatus(DeviceNoChange);
-                    if ((this.iDeviceStatus == 0x1015) || (this.iDeviceStatus == 0x5015))
+                    if ((this.iDeviceStatus == (int)DeviceStatus.DeviceInstallationFailed) || (this.iDeviceStatus == (int)DeviceStatus.DeviceCalibFailed))
                     {
                         this.Log2XMLandYUVBMP(true, false, false);
                     }
@@ -400,7 +398,7 @@ namespace ECWin
                                 this.UpdateTick = this.ReadingUpdateInSec / 2;
                                 return;
                             }
-                            this.UpdateDeviceStatus(0x2010);
+                            this.UpdateDeviceStatus((int)DeviceStatus.DeviceInProgressReading);
                             // A serial ID of 0 gets one more attempt.
                             if (0L == this._MyECHost.GetSerialID())
                             {
@@ -422,7 +420,7 @@ namespace ECWin
                     // periodic reading task 0x2013 or just wait a full reading interval.
                     switch ((this.iDeviceStatus & DeviceTaskMask))
                     {
-                        case 0x11:
+                        case DeviceTaskDone:
                             if (((this.iDeviceStatus & DeviceModeMask) == DeviceInstallation) || ((this.iDeviceStatus & DeviceModeMask) == DeviceCalibration))
                             {
                                 this.UpdateTick = this.ReadingUpdateInSec;
@@ -469,30 +467,30 @@ namespace ECWin
                             }
                             break;
 
-                        case 0x10:
+                        case DeviceTaskRunning:
                             this.UpdateTick = 5;
                             this.iDeviceRetryCounter++;
                             break;
 
-                        case 0x14:
+                        case DeviceTaskTimeout:
                             this.UpdateTick = this.ReadingUpdateInSec;
                             this.iDeviceTask = 0x2013;
                             this.iDeviceRetryCounter = 0;
                             break;
 
-                        case 0x15:
+                        case DeviceTaskFailed:
                             this.UpdateTick = this.ReadingUpdateInSec;
                             this.iDeviceTask = 0x2013;
                             this.iDeviceRetryCounter = 0;
                             this.InstallwithLogging = 0;
                             break;
 
-                        case 0x13:
+                        case DeviceTaskWaitingNext:
                             this.UpdateTick = 5;
                             this.iDeviceRetryCounter++;
                             break;
 
-                        case 0x12:
+                        case DeviceTaskNotDone:
                             this.UpdateTick = this.ReadingUpdateInSec;
                             break;
 
@@ -623,7 +621,7 @@ namespace ECWin
             {
                 // The comparison uses the count before the increment. For example, with 0x23 (35)
                 // the 37th consecutive failed status read triggers it.
-                if (this.ModbusErrorCounter++ > ((this.iDeviceStatus == 0x1010) ? 0x23 : STATUSUPDATEINSTALLINSEC))
+                if (this.ModbusErrorCounter++ > ((this.iDeviceStatus == (int)DeviceStatus.DeviceInProgressInstalling) ? 0x23 : STATUSUPDATEINSTALLINSEC))
                 {
                     // A vanished COM port disconnects. A port that is still present but silent
                     // only gives up the task and keeps the connection.
@@ -694,7 +692,7 @@ namespace ECWin
                 }
                 else
                 {
-                    this.UpdateDeviceStatus(0x2010);
+                    this.UpdateDeviceStatus((int)DeviceStatus.DeviceInProgressReading);
                     if (this.WaitforActionDone())
                     {
                         if (0L == this._MyECHost.GetSerialID())
@@ -759,7 +757,7 @@ namespace ECWin
             if (this._MyECHost != null)
             {
                 this.Reset7SegmentDisplay();
-                this.UpdateDeviceStatus(0x1010);
+                this.UpdateDeviceStatus((int)DeviceStatus.DeviceInProgressInstalling);
                 int deviceStatus = 0;
                 // Status 2 is shown as an ongoing action elsewhere in this file. A running action
                 // is first released with BMPCopyDone and then aborted before the installation
@@ -792,7 +790,7 @@ namespace ECWin
         {
             if (this._MyECHost != null)
             {
-                this.UpdateDeviceStatus(0x3010);
+                this.UpdateDeviceStatus((int)DeviceStatus.DeviceInProgressInstallingCsp);
                 this.NewEventPackage((this.m_OEMCompany == 0x200) ? ECWin.Properties.Resources.ACTION_CSPINSTALLATION : ECWin.Properties.Resources.ACTION_WMBUSINSTALLATION, ECWin.Properties.Resources.ACTION_WAITING, "");
                 this.UpdateTick = STATUSUPDATEINSTALLINSEC;
                 this.Timeout = 30;

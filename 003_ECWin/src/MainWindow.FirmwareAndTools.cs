@@ -141,7 +141,7 @@ namespace ECWin
         {
             // Install starts only in these two device states. The flag is cleared first so later
             // calls do nothing.
-            if (iDeviceStatus == 0x5012 || iDeviceStatus == 0x1012)
+            if (iDeviceStatus == (int)DeviceStatus.DeviceCalibNotInstalled || iDeviceStatus == (int)DeviceStatus.DeviceNotInstalled)
             {
                 if (bFlag)
                 {
@@ -608,7 +608,7 @@ namespace ECWin
                     WorkerThread.Start();
                     while (!WorkerThread.IsAlive && !WorkerThread.Join(0)) ;
 
-                    UpdateDeviceStatus(4);
+                    UpdateDeviceStatus(DeviceUpdateingFW);
                     NewEventPackage(myLabel, ECWin.Properties.Resources.ACTION_WAITING, "");
                 }
                 else

@@ -385,13 +385,13 @@ namespace ECWin
                 switch (iInstallation)
                 {
                     case 0xFFFD:
-                        iDeviceStatus = 0x1010;
+                        iDeviceStatus = (int)DeviceStatus.DeviceInProgressInstalling;
                         break;
                     case 0xFFFE:
-                        iDeviceStatus = 0x1012;
+                        iDeviceStatus = (int)DeviceStatus.DeviceNotInstalled;
                         break;
                     case 0xFFFF:
-                        iDeviceStatus = 0x1015;
+                        iDeviceStatus = (int)DeviceStatus.DeviceInstallationFailed;
                         break;
                 }
             }
@@ -404,8 +404,8 @@ namespace ECWin
             N1.DotVisibility = N2.DotVisibility = N3.DotVisibility = N4.DotVisibility = N5.DotVisibility = N6.DotVisibility = N7.DotVisibility = N8.DotVisibility = Visibility.Hidden;
             // Digits are refreshed only in these device states. A failed OCR read leaves the
             // display as it was.
-            if ((iDeviceStatus == 0x2011) || (iDeviceStatus == 0x1011)
-                || (iDeviceStatus == 0x5011) || (iDeviceStatus == 0x3011) || (iDeviceStatus == 0x3015))
+            if ((iDeviceStatus == (int)DeviceStatus.DeviceReadingDone) || (iDeviceStatus == (int)DeviceStatus.DeviceInstalled)
+                || (iDeviceStatus == (int)DeviceStatus.DeviceCalibDone) || (iDeviceStatus == (int)DeviceStatus.DeviceFinishedInstallingCsp) || (iDeviceStatus == (int)DeviceStatus.DeviceInstallationFailedDueToCsp))
             {
                 if (_MyECHost.GetResultOCR(ref MyOCRReading, GetOCRDigits()) > 0)
                 {
