@@ -132,8 +132,8 @@ namespace ECWin
                       // Each message takes two consecutive slots of the 20-slot myArray, caption
                       // first, then text. The same array is passed every time, so UpdateMyUI sees
                       // its contents as they are when it runs.
-                      myArray[DelegateInCounter++ % 20] = Properties.Resources.BUTTON_AUTOCONNECT;
-                      myArray[DelegateInCounter++ % 20] = DeviceUpdateString;
+                      myArray[DelegateInCounter++ % DelegateArraySize] = Properties.Resources.BUTTON_AUTOCONNECT;
+                      myArray[DelegateInCounter++ % DelegateArraySize] = DeviceUpdateString;
                       Dispatcher.BeginInvoke(DispatcherPriority.Normal, MyUIDel, myArray); // Call every x msec from a thread
 
                       // Once a device is found, this pass only posts the found message and leaves
@@ -193,8 +193,8 @@ namespace ECWin
                         }
                         DeviceUpdateString = "COM" + ComPort + " " + Properties.Resources.STATUS_COMBLOCKED;
 
-                        myArray[DelegateInCounter++ % 20] = Properties.Resources.BUTTON_AUTOCONNECT;
-                        myArray[DelegateInCounter++ % 20] = DeviceUpdateString;
+                        myArray[DelegateInCounter++ % DelegateArraySize] = Properties.Resources.BUTTON_AUTOCONNECT;
+                        myArray[DelegateInCounter++ % DelegateArraySize] = DeviceUpdateString;
                         Dispatcher.BeginInvoke(DispatcherPriority.Normal, MyUIDel, myArray); // Call every x msec from a thread
                       }
 
@@ -259,8 +259,8 @@ namespace ECWin
                   };
                   Dispatcher.BeginInvoke(DispatcherPriority.Send, StatusDel);
 
-                  myArray[DelegateInCounter++ % 20] = Properties.Resources.BUTTON_AUTOCONNECT;
-                  myArray[DelegateInCounter++ % 20] = DeviceUpdateString;
+                  myArray[DelegateInCounter++ % DelegateArraySize] = Properties.Resources.BUTTON_AUTOCONNECT;
+                  myArray[DelegateInCounter++ % DelegateArraySize] = DeviceUpdateString;
                   Dispatcher.BeginInvoke(DispatcherPriority.Normal, MyUIDel, myArray); // Call every x msec from a thread
 
                   if (m_ComPort > 0)
@@ -299,8 +299,8 @@ namespace ECWin
                     _MyECHost = null;
                     DeviceUpdateString = "COM" + ComPort + " " + Properties.Resources.STATUS_COMBLOCKED;
 
-                    myArray[DelegateInCounter++ % 20] = Properties.Resources.BUTTON_AUTOCONNECT;
-                    myArray[DelegateInCounter++ % 20] = DeviceUpdateString;
+                    myArray[DelegateInCounter++ % DelegateArraySize] = Properties.Resources.BUTTON_AUTOCONNECT;
+                    myArray[DelegateInCounter++ % DelegateArraySize] = DeviceUpdateString;
                     Dispatcher.BeginInvoke(DispatcherPriority.Normal, MyUIDel, myArray); // Call every x msec from a thread
                   }
 

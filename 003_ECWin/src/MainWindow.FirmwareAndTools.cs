@@ -1056,7 +1056,7 @@ namespace ECWin
                 NewEventPackage(myArray[c] as string, myArray[c + 1] as string, "");
             }
 
-            DelegateOutCounter = (DelegateOutCounter + 2) % 20;
+            DelegateOutCounter = (DelegateOutCounter + 2) % DelegateArraySize;
         }
     }
 }
