@@ -28,7 +28,7 @@ namespace ECWin
             int result = 0;
             int digits = 0;
             int ocrvalue = 0;
-            int confidence = 0;
+            int fraction = 0;
             int redcount = 0;
             int wcount = 0;
             string value = "";
@@ -86,32 +86,32 @@ namespace ECWin
                 this.NewEventPackage(ECWin.Properties.Resources.ACTION_GETRESULTINSTALLATION, messageOCRValid, "");
                 if ((this.iDeviceStatus & DeviceTaskMask) == DeviceTaskDone)
                 {
-                    this._MyECHost.GetResultOCRInt(ref ocrvalue, ref confidence, ref digits, ref redcount, ref wcount);
+                    this._MyECHost.GetResultOCRInt(ref ocrvalue, ref fraction, ref digits, ref redcount, ref wcount);
                     value = ocrvalue + ".";
                     if (digits == 3)
                     {
-                        // The low byte of the installation result picks how confidence is printed
-                        // after the point. For example, confidence 456 gives "4" in case 1, and
-                        // confidence 7 gives "007" in case 3 and in unlisted cases.
+                        // The low byte of the installation result picks how fraction is printed
+                        // after the point. For example, fraction 456 gives "4" in case 1, and
+                        // fraction 7 gives "007" in case 3 and in unlisted cases.
                         switch ((result & 0xff))
                         {
                             case 1:
-                                value = value + string.Format("{0:0}", confidence / 100);
+                                value = value + string.Format("{0:0}", fraction / 100);
                                 break;
 
                             case 2:
-                                value = value + string.Format("{0:00}", confidence / 10);
+                                value = value + string.Format("{0:00}", fraction / 10);
                                 break;
 
                             case 3:
                             default:
-                                value = value + string.Format("{0:000}", confidence);
+                                value = value + string.Format("{0:000}", fraction);
                                 break;
                         }
                     }
                     else
                     {
-                        value = value + string.Format("{0:0}", confidence);
+                        value = value + string.Format("{0:0}", fraction);
                     }
                     // Only the low 9 bits of redcount are the count, and bit 15 flags the
                     // position. For example, 0x8012 shows red=18 with the upside-down text.

@@ -386,15 +386,15 @@ namespace ECWin
                 uint testTemp = 0;
                 uint testPress = 0;
                 bool testHAB = false;
-                bool testOem = false;
+                bool bWB = false;
                 bool testOnlyOEM = false;
 
-                // testOem is forced to true only when both attempts fail. It then selects the WB
+                // bWB is forced to true only when both attempts fail. It then selects the WB
                 // image.
-                if (-1 == _MyECHost.ActionGetOCRConfig(ref testHAB, ref testOem, ref testOnlyOEM, ref testTemp, ref testPress) &&
-                    -1 == _MyECHost.ActionGetOCRConfig(ref testHAB, ref testOem, ref testOnlyOEM, ref testTemp, ref testPress))
+                if (-1 == _MyECHost.ActionGetOCRConfig(ref testHAB, ref bWB, ref testOnlyOEM, ref testTemp, ref testPress) &&
+                    -1 == _MyECHost.ActionGetOCRConfig(ref testHAB, ref bWB, ref testOnlyOEM, ref testTemp, ref testPress))
                 {
-                    testOem = true;
+                    bWB = true;
                 }    
 
                 // For this OEM value, image type 2 (Q2) is used no matter what the device reports.
@@ -403,7 +403,7 @@ namespace ECWin
                     SA3XFirmware = 2; 
                 }
 
-                DoFWUpdate(SA3XFirmware, testOem);
+                DoFWUpdate(SA3XFirmware, bWB);
             }
         }
 

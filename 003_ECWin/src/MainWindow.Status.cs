@@ -416,15 +416,15 @@ namespace ECWin
                     }
 
                     uint ReadingPeriod = 0, Dummy1 = 0, Dummy2 = 0, Dummy3 = 0;
-                    bool bTmp1 = false, bEnergy1 = false, bTmp3 = false;
+                    bool bTmp1 = false, bWhiteBlack = false, bTmp3 = false;
 
-                    if (_MyECHost.ActionGetSetOCRConfigEx(ref bTmp1, ref bEnergy1, ref bTmp3, ref ReadingPeriod, ref Dummy1,
+                    if (_MyECHost.ActionGetSetOCRConfigEx(ref bTmp1, ref bWhiteBlack, ref bTmp3, ref ReadingPeriod, ref Dummy1,
                                         ref Dummy2, ref Dummy3, false) == 0)
                     {
-                        NewEventPackage(ECWin.Properties.Resources.ACTION_GETFONT, bEnergy1 ? ECWin.Properties.Resources.ACTION_WHITEBLACK : ECWin.Properties.Resources.ACTION_BLACKWHITE, "");
+                        NewEventPackage(ECWin.Properties.Resources.ACTION_GETFONT, bWhiteBlack ? ECWin.Properties.Resources.ACTION_WHITEBLACK : ECWin.Properties.Resources.ACTION_BLACKWHITE, "");
                         // Calibrate is hidden when the display is not white-on-black, and nothing
                         // here makes it visible again.
-                        if (bEnergy1 == false)
+                        if (bWhiteBlack == false)
                             Calibrate.Visibility = System.Windows.Visibility.Hidden;
                     }
 
