@@ -498,7 +498,7 @@ namespace ECWin
                                 // A firmware update is offered when the radio firmware type or the
                                 // white-on-black font flag changed. Both values are passed to
                                 // DoFWUpdate.
-                                if (((UInt32)DeviceConfigOutput.Firmware != (UInt32)DeviceConfigInput.Firmware) || DeviceConfigOutput.bWB != DeviceConfigInput.bWB)
+                                if ((DeviceConfigOutput.Firmware != DeviceConfigInput.Firmware) || DeviceConfigOutput.bWB != DeviceConfigInput.bWB)
                                 {
                                     int fwversion = 0;
 
@@ -778,7 +778,7 @@ namespace ECWin
 
                         DeviceConfigInput.bEnableChanges = true;
                         DeviceConfigInput.bListenMode = m_bListenMode;
-                        DeviceConfigInput.DebugMode = (uint)0;
+                        DeviceConfigInput.DebugMode = 0;
                         DeviceConfigInput.bDevelopermode = m_bDeveloperMode;
                         DeviceConfigInput.bOEMMode = m_bOEMMode;
                         DeviceConfigInput.bOEMConfig = m_bOEMConfig;
@@ -941,7 +941,7 @@ namespace ECWin
                         Reset7SegmentDisplay();
                         // The display shows detection in progress before the calibration command
                         // is sent.
-                        UpdateDeviceStatus((int)((int)OCRStatus.DETECTIONINPROGRESS | (int)InstallationStatus.CUEMETERINITDONE));
+                        UpdateDeviceStatus((int)OCRStatus.DETECTIONINPROGRESS | (int)InstallationStatus.CUEMETERINITDONE);
                         _MyECHost.ActionOCRCalibration(InstallwithLogging > 0);
                         NewEventPackage(Properties.Resources.ACTION_CALIBRATION, Properties.Resources.ACTION_WAITING, "");
                         UpdateTick = 5;

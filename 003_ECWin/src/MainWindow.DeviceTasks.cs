@@ -302,11 +302,9 @@ namespace ECWin
                     // shows "2 min 5 sec", and below 60 s only seconds appear.
                     if ((this.iFWUpateTimeRemaining / 60) > 0)
                     {
-                        TextBlock textBlock7 = this.UpdateFWProgressText;
-                        textBlock7.Text = textBlock7.Text + (this.iFWUpateTimeRemaining / 60).ToString() + " " + ECWin.Properties.Resources.PROGRESS_MIN + " ";
+                        this.UpdateFWProgressText.Text = this.UpdateFWProgressText.Text + (this.iFWUpateTimeRemaining / 60).ToString() + " " + ECWin.Properties.Resources.PROGRESS_MIN + " ";
                     }
-                    TextBlock textBlock8 = this.UpdateFWProgressText;
-                    textBlock8.Text = textBlock8.Text + (this.iFWUpateTimeRemaining - (this.iFWUpateTimeRemaining / 60) * 60) + " " + ECWin.Properties.Resources.PROGRESS_SEC;
+                    this.UpdateFWProgressText.Text = this.UpdateFWProgressText.Text + (this.iFWUpateTimeRemaining - (this.iFWUpateTimeRemaining / 60) * 60) + " " + ECWin.Properties.Resources.PROGRESS_SEC;
                     // The increment moves the copy status past 1, so this status update fires only
                     // once per update.
                     if (1 == this.iFWCopyStatus)
@@ -884,8 +882,8 @@ namespace ECWin
                 Owner = Application.Current.MainWindow,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner
             };
-            bool? nullable = dlg.ShowDialog();
-            if (nullable.GetValueOrDefault() && nullable.HasValue)
+            bool? bAnswer = dlg.ShowDialog();
+            if (bAnswer.GetValueOrDefault() && bAnswer.HasValue)
             {
                 this.m_SearchMode = dlg.New_Mode;
                 this.m_SearchSlaveAdr = dlg.New_SlaveAddress;

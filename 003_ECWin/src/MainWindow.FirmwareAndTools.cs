@@ -489,7 +489,7 @@ namespace ECWin
             iWorkerThreadRunning++;
             iWorkerThreadStarted++;
 
-            iFWCopyStatus = (int)0; // busy
+            iFWCopyStatus = 0; // busy
             if (_MyECHost != null)
             {
                 iFWUpdateResult = _MyECHost.FWUpdate(this.FWBinFile, 0x100);
@@ -497,7 +497,7 @@ namespace ECWin
                 // running state covers the device's install time.
                 if (iFWUpdateResult == 0)
                 {
-                    iFWCopyStatus = (int)1; // done
+                    iFWCopyStatus = 1; // done
                     // let the device install for some secs... 
                     for (int i = 0; i < 20; i++)
                     {

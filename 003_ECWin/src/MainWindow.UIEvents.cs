@@ -353,8 +353,7 @@ namespace ECWin
                 // open while logging writes new images.
                 myBitmapImage.CacheOption = BitmapCacheOption.OnLoad;
                 myBitmapImage.EndInit();
-                System.Windows.Media.ImageSource myImageSource = (System.Windows.Media.ImageSource)myBitmapImage;
-                BitmapDisplay.Source = myImageSource;
+                BitmapDisplay.Source = myBitmapImage;
 
                 // This toggles the view: if the bitmap panel was showing, it goes back to the
                 // seven-segment display, otherwise the new image is shown. A load failure is
@@ -538,7 +537,7 @@ namespace ECWin
                                         if (_MyLabel.GetPrinterFirmwareVersion(SerialPorts[j], BaudRates[i]) > 0)
                                         {
                                             bComPortConnected = true;
-                                            iBaudRate = (int)BaudRates[i];
+                                            iBaudRate = BaudRates[i];
                                             sComPort = SerialPorts[j];
                                             break;
                                         }
