@@ -192,7 +192,7 @@ namespace ECWin
                     }
                 }
                 // The label depends on m_OEMCompany. The queried result is the same either way.
-                this.NewEventPackage((this.m_OEMCompany == 0x200) ? ECWin.Properties.Resources.ACTION_GETRESULTCSPINSTALLATION : ECWin.Properties.Resources.ACTION_GETRESULTOMSINSTALLATION, itemMessage, "");
+                this.NewEventPackage((this.m_OEMCompany == (uint)OEMConfig.CompanySpezialCSP) ? ECWin.Properties.Resources.ACTION_GETRESULTCSPINSTALLATION : ECWin.Properties.Resources.ACTION_GETRESULTOMSINSTALLATION, itemMessage, "");
             }
             if ((this.iDeviceTask == DeviceOCRRead) || (this.iDeviceTask == DeviceOCRReadafterInstallation))
             {
@@ -789,7 +789,7 @@ namespace ECWin
             if (this._MyECHost != null)
             {
                 this.UpdateDeviceStatus((int)DeviceStatus.DeviceInProgressInstallingCsp);
-                this.NewEventPackage((this.m_OEMCompany == 0x200) ? ECWin.Properties.Resources.ACTION_CSPINSTALLATION : ECWin.Properties.Resources.ACTION_WMBUSINSTALLATION, ECWin.Properties.Resources.ACTION_WAITING, "");
+                this.NewEventPackage((this.m_OEMCompany == (uint)OEMConfig.CompanySpezialCSP) ? ECWin.Properties.Resources.ACTION_CSPINSTALLATION : ECWin.Properties.Resources.ACTION_WMBUSINSTALLATION, ECWin.Properties.Resources.ACTION_WAITING, "");
                 this.UpdateTick = STATUSUPDATEINSTALLINSEC;
                 this.Timeout = 30;
             }

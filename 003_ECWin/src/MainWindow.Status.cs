@@ -93,12 +93,12 @@ namespace ECWin
                 case (int)DeviceStatus.DeviceInProgressInstallingCsp:
                     // Company code 512 selects the CSP wording. Every other value gets the wM-Bus
                     // wording.
-                    StatusInfo.Text = m_OEMCompany == 512u ? ECWin.Properties.Resources.STATUS_INSTCSPONGOING : ECWin.Properties.Resources.STATUS_INSTWMBUSONGOING;
+                    StatusInfo.Text = m_OEMCompany == (uint)OEMConfig.CompanySpezialCSP ? ECWin.Properties.Resources.STATUS_INSTCSPONGOING : ECWin.Properties.Resources.STATUS_INSTWMBUSONGOING;
                     StatusInfo.Foreground = new SolidColorBrush(Colors.Orange);
                     break;
                 case (int)DeviceStatus.DeviceTimeoutInstallingCsp:
                     DialogControls(true);
-                    StatusInfo.Text = m_OEMCompany == 512u ? ECWin.Properties.Resources.STATUS_TIMEOUTINSTCSP : ECWin.Properties.Resources.STATUS_TIMEOUTINSTWMBUS;
+                    StatusInfo.Text = m_OEMCompany == (uint)OEMConfig.CompanySpezialCSP ? ECWin.Properties.Resources.STATUS_TIMEOUTINSTCSP : ECWin.Properties.Resources.STATUS_TIMEOUTINSTWMBUS;
                     StatusInfo.Foreground = new SolidColorBrush(Colors.Red);
                     break;
                 case (int)DeviceStatus.DeviceFinishedInstallingCsp:
@@ -143,7 +143,7 @@ namespace ECWin
                     StatusInfo.Foreground = new SolidColorBrush(Colors.Red);
                     break;
                 case (int)DeviceStatus.DeviceInstallationFailedDueToCsp:
-                    StatusInfo.Text = m_OEMCompany == 512u ? ECWin.Properties.Resources.STATUS_INSTCSPFAILED : ECWin.Properties.Resources.STATUS_INSTWMBUSFAILED;
+                    StatusInfo.Text = m_OEMCompany == (uint)OEMConfig.CompanySpezialCSP ? ECWin.Properties.Resources.STATUS_INSTCSPFAILED : ECWin.Properties.Resources.STATUS_INSTWMBUSFAILED;
                     StatusInfo.Foreground = new SolidColorBrush(Colors.Red);
                     break;
                 case DeviceGivingUp:
@@ -324,7 +324,7 @@ namespace ECWin
                     NewEventPackage(ECWin.Properties.Resources.ACTION_GETDEVICEID, "0x" + String.Format("{0:X08}", UniqueID), "");
 
                     Int64 MBusID = GetwMBUSIdentNumber();
-                    NewEventPackage(m_OEMCompany == 512u ? ECWin.Properties.Resources.ACTION_GETIDENT : ECWin.Properties.Resources.ACTION_GETMBUS, " " + String.Format("{0:X08}", MBusID), "");
+                    NewEventPackage(m_OEMCompany == (uint)OEMConfig.CompanySpezialCSP ? ECWin.Properties.Resources.ACTION_GETIDENT : ECWin.Properties.Resources.ACTION_GETMBUS, " " + String.Format("{0:X08}", MBusID), "");
                     NewEventPackage(ECWin.Properties.Resources.ACTION_GETSN, "SN=" + m_MySN, "");
 
                     SN.Text = m_MySN;
@@ -430,7 +430,7 @@ namespace ECWin
 
                     if (IswMBusEnabled())
                     {
-                        if (m_OEMCompany == 512u)
+                        if (m_OEMCompany == (uint)OEMConfig.CompanySpezialCSP)
                         {
                             Install.Content = ECWin.Properties.Resources.BUTTON_INSTALL_OCRCSP;
                             Status.Content = ECWin.Properties.Resources.BUTTON_STATUS_OCRCSP;
