@@ -346,17 +346,17 @@ namespace ECWin
       }
 
       // Both buttons are re-enabled whether or not a device was found.
-      SimpleDelegate EnablePauseButton = delegate
+      SimpleDelegate EnableAutoConnectButton = delegate
       {
         AutoConnect.IsEnabled = true;
       };
-      Dispatcher.BeginInvoke(DispatcherPriority.Send, EnablePauseButton);
+      Dispatcher.BeginInvoke(DispatcherPriority.Send, EnableAutoConnectButton);
 
-      SimpleDelegate EnableRunButton = delegate
+      SimpleDelegate EnableConfigButton = delegate
       {
         Config.IsEnabled = true;
       };
-      Dispatcher.BeginInvoke(DispatcherPriority.Send, EnableRunButton);
+      Dispatcher.BeginInvoke(DispatcherPriority.Send, EnableConfigButton);
 
       // Cleared last, so code that waits on this flag sees it only after all UI updates have been
       // queued.
