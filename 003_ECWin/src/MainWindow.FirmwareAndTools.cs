@@ -28,7 +28,7 @@ namespace ECWin
         {
             if (MyCollection.Count > 0)
             {
-                // Removes only the newest entry.
+                // Removes only the oldest entry; new entries are inserted at index 0.
                 MyCollection.RemoveAt(MyCollection.Count - 1);
             }
             // Called with nulls to refresh the button states and count after the list changed.
