@@ -398,9 +398,9 @@ namespace ECWin
                 }    
 
                 // For this OEM value, image type 2 (Q2) is used no matter what the device reports.
-                if (0x200 == m_OEMCompany)
+                if ((uint)OEMConfig.CompanySpezialCSP == m_OEMCompany)
                 {
-                    SA3XFirmware = 2; 
+                    SA3XFirmware = (uint)SAFIRMWARE.Q2; 
                 }
 
                 DoFWUpdate(SA3XFirmware, bWB);

@@ -31,14 +31,14 @@ namespace ECWin
         ENERGYCAM2_RF_OBLERO = 4035,
     }
 
+    /// <summary>
+    /// Each value is a distinct bit, so several supports can be OR-combined; SUPPORT_DEFAULT
+    /// (0) means no bit is set.
+    /// </summary>
     public enum SASUPPORT
     {
         SUPPORT_DEFAULT = 0,
         SUPPORT_SAVEREADING = 1,
-        /// <summary>
-        /// Each value is a distinct bit, so several supports can be OR-combined; SUPPORT_DEFAULT
-        /// (0) means no bit is set.
-        /// </summary>
         SUPPORT_SAVEBMP = 2,
         SUPPORT_SAVECONFIG = 4,
     }
@@ -55,11 +55,11 @@ namespace ECWin
         csWMBUS_DEV_TYPE_UNKNOWN = 15,
     };
 
+    /// <summary>
+    /// Values are implicit (0, 1, 2), so reordering members changes them.
+    /// </summary>
     public enum SAFIRMWARE
     {
-      /// <summary>
-      /// Values are implicit (0, 1, 2), so reordering members changes them.
-      /// </summary>
       T2,
       S2,
       Q2
