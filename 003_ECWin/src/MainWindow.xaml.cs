@@ -628,15 +628,15 @@ namespace ECWin
 
                 strReturn = new string(' ', 255);
                 GetPrivateProfileString(ECCAM_INISECTION, "Log2BMP", "", strReturn, 255, IniName);
-                string str1 = strReturn.TrimEnd(' ', '\0');
-                if (str1 == "1")
+                str = strReturn.TrimEnd(' ', '\0');
+                if (str == "1")
                     Log2BMP.IsChecked = true;
                 
                 strReturn = new string(' ', 255);
                 GetPrivateProfileString(ECCAM_INISECTION, "HWType", "", strReturn, 255, IniName);
-                string str3 = strReturn.TrimEnd(' ', '\0');
+                str = strReturn.TrimEnd(' ', '\0');
 
-                if (str3 == "GA")
+                if (str == "GA")
                     m_HwType = HWTYPE.GASAUGE;
 
                 strReturn = new string(' ', 255);
